@@ -590,7 +590,7 @@ internal static class SongExport {
         var chart = p.Notes.Where(n => IsGuitar(n.Type) && GuitarDiff(n.Type) == diff).ToList();
         // A difficulty with its own notes is used as it is; otherwise it is reduced from the one above.
         if (chart.Any(n => GuitarFret(n.Type) < 5) || diff == 3) return chart;
-        var beneath = GuitarNotes(p, diff + 1), five = new System.Collections.Generic.List<SongNote>();
+        System.Collections.Generic.List<SongNote> beneath = GuitarNotes(p, diff + 1), five = new System.Collections.Generic.List<SongNote>();
         // Fret-5 notes of the difficulty above are copied unchanged.
         foreach (SongNote n in beneath.Where(n => GuitarFret(n.Type) == 5))
             five.Add(new SongNote { Bar = n.Bar, Type = GUITAR + diff * CF_CENTRE + 5, Length = n.Length });
