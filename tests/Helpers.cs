@@ -104,3 +104,36 @@ static class Help
         Call(c, "On" + what, new MouseEventArgs(button, 1, x, y, delta));
     }
 }
+
+static class Stubs
+{
+    public static string Dir
+    {
+        get
+        {
+            string d = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
+            return Path.Combine(d, "stubs");
+        }
+    }
+
+    // A stand-in game folder, made by stubs/make_game_folder.py.
+    public static string GameFolder()
+    {
+        string d = Help.Folder();
+        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+            "\"" + Path.Combine(Dir, "make_game_folder.py") + "\" \"" + d + "\"") { UseShellExecute = false });
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
+        return d;
+    }
+
+    // GameArt keeps its first load for the whole process; each test that loads starts it afresh.
+    public static void LoadGameArt(string folder)
+    {
+        foreach (var f in typeof(GameArt).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+            if (f.FieldType.IsArray || f.Name == "s_images") f.SetValue(null, null);
+            else ((System.Collections.IDictionary)f.GetValue(null)).Clear();
+        GameArt.Load(folder);
+    }
+}
