@@ -78,9 +78,9 @@ static class Help
         return null;
     }
 
-    // Runs the code, answering each message box it shows with the answer, and returns what the
-    // boxes said.
-    public static List<string> Answering(DialogResult answer, Action action)
+    // Runs the code, answering each message box it shows with the answer and each file dialog
+    // with the file, and returns what the boxes said.
+    public static List<string> Answering(DialogResult answer, Action action, string file = null, Action<Form> fill = null)
     {
         var said = new List<string>();
         var timer = new Timer { Interval = 10 };
@@ -92,11 +92,44 @@ static class Help
                     said.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
                     f.DialogResult = answer;
                 }
+                else if (f.Visible && f.GetType().Name == "DialogForm" && file != null)
+                {
+                    All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                    All(f).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+                }
+                else if (f.Visible && f.Modal && f.GetType() == typeof(Form) && fill != null && f.Tag == null)
+                {
+                    f.Tag = "answered";
+                    fill(f);
+                }
         };
         timer.Start();
         try { action(); }
         finally { timer.Stop(); timer.Dispose(); }
         return said;
+    }
+
+    public static IEnumerable<Control> All(Control c)
+    {
+        foreach (Control k in c.Controls) { yield return k; foreach (Control i in All(k)) yield return i; }
+    }
+
+    // a line of text for the editor's AskText
+    public static Action<Form> Type(string text)
+    {
+        return f => { All(f).OfType<TextBox>().First().Text = text; All(f).OfType<Button>().First(b => b.Text == "OK").PerformClick(); };
+    }
+
+    // Control.ModifierKeys reads Mono's keyboard state; the key is held down there while the code runs.
+    public static void Holding(Keys key, Action action)
+    {
+        var x11 = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+        object keyboard = x11.GetField("Keyboard", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        var table = (byte[])keyboard.GetType().GetField("key_state_table", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(keyboard);
+        int vk = key == Keys.Shift ? 0x10 : 0x11;
+        table[vk] = 0x80;
+        try { action(); }
+        finally { table[vk] = 0; }
     }
 
     public static void Mouse(Control c, string what, MouseButtons button, int x, int y, int delta = 0)
