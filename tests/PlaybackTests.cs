@@ -52,6 +52,20 @@ public class PlaybackTests
     }
 
     [Fact]
+    public void AtFullSpeedTheCursorFollowsTheMp3AndAtReducedSpeedTheClock()
+    {
+        var editor = Help.Editor(Help.Folder());
+        editor.TogglePlay();
+        Mci.Send("play deck0 from 10000");                                  // the MP3 moved on
+        Assert.InRange(editor.PlaySeconds, 10, 10.5);
+        Help.Get<ComboBox>(editor, "speedPlayBox").SelectedIndex = 2;       // 50%, from where it was heard
+        Mci.Send("play deck0 from 30000");
+        Assert.InRange(editor.PlaySeconds, 10, 10.5);
+        editor.StopPlay();
+        Help.Get<ComboBox>(editor, "speedPlayBox").SelectedIndex = 0;
+    }
+
+    [Fact]
     public void TheLanesStripsSetVolumeMuteAndSolo()
     {
         var editor = Help.Editor(Help.Folder());
