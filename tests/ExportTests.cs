@@ -45,7 +45,7 @@ public class ExportTests
     {
         byte[] chart = SongExport.Chart(Project(), 8);
         var r = Records(chart);
-        Assert.Equal(new[] { "0 184549378 0 " + Be(BitConverter.GetBytes(120f).Reverse().ToArray(), 0), "0 184549377 0 500000", "0 4294967295 0 0" }, r.Take(3));
+        Assert.Equal(new[] { "0 184549378 0 " + BitConverter.ToUInt32(BitConverter.GetBytes(120f), 0), "0 184549377 0 500000", "0 4294967295 0 0" }, r.Take(3));
         // the strings: the artist at bar 0, the section at its bar, each an offset from the records' start
         string strings = Encoding.UTF8.GetString(chart, 16 + r.Count * 16, (int)Be(chart, 12));
         Assert.Equal("Me\0Intro\0", strings);

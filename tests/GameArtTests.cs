@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 public class GameArtTests
@@ -67,19 +68,13 @@ public class GameArtTests
         string split = Stubs.GameFolder();
         byte[] whole = File.ReadAllBytes(Path.Combine(split, "DISC0.IMG"));
         int cut = 262144 + 5000;     // inside the archive's data
-        File.WriteAllBytes(Path.Combine(split, "DISC0.IMG.part0"), whole.Take(cut));
-        File.WriteAllBytes(Path.Combine(split, "DISC0.IMG.part1"), whole.Skip(cut));
+        File.WriteAllBytes(Path.Combine(split, "DISC0.IMG.part0"), whole.Take(cut).ToArray());
+        File.WriteAllBytes(Path.Combine(split, "DISC0.IMG.part1"), whole.Skip(cut).ToArray());
         File.Delete(Path.Combine(split, "DISC0.IMG"));
         Stubs.LoadGameArt(split);
-        Assert.Equal(14, System.Linq.Enumerable.Count(new[] { "hud_djh2_gems", "hud_2d_catchers", "djh2_record_grooves",
+        Assert.Equal(14, new[] { "hud_djh2_gems", "hud_2d_catchers", "djh2_record_grooves",
             "dj2streams", "dj2_heldnote_plinths", "hud_fss_scratch_bases", "djh2_bar_markers", "hud_fss_bases",
             "djh2_euphoria_filaments", "hud_2d_euphoriaglow", "dj2plinths", "dj2specialxfades", "hud_perfects",
-            "hud_2d_catchers_shockwave" }, n => GameArt.Get(n) != null));
+            "hud_2d_catchers_shockwave" }.Count(n => GameArt.Get(n) != null));
     }
-}
-
-static class Bytes
-{
-    public static byte[] Take(this byte[] b, int n) { return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(b, n)); }
-    public static byte[] Skip(this byte[] b, int n) { return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(b, n)); }
 }
