@@ -69,13 +69,7 @@ static class Help
 
     public static Button Button(Control c, string text)
     {
-        foreach (Control k in c.Controls)
-        {
-            if (k is Button b && b.Text == text) return b;
-            var inner = Button(k, text);
-            if (inner != null) return inner;
-        }
-        return null;
+        return All(c).OfType<Button>().FirstOrDefault(b => b.Text == text);
     }
 
     // Runs the code, answering each message box it shows with the answer and each file dialog

@@ -68,10 +68,10 @@ public class PlaybackTests
     [Fact]
     public void TheLanesStripsSetVolumeMuteAndSolo()
     {
-        var editor = Help.Editor(Help.Folder());
-        var timeline = Help.Get<Timeline>(editor, "timeline");
-        int rowH = (int)timeline.GetType().GetProperty("RowHeight", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(timeline);
-        int green = 22 + rowH / 2, blue = 22 + 2 * rowH + rowH / 2, red = 22 + rowH + rowH / 2;
+        var lanes = new Lanes();
+        var editor = lanes.Editor;
+        var timeline = lanes.T;
+        int green = lanes.Y(0), red = lanes.Y(1), blue = lanes.Y(2);
         Help.Mouse(timeline, "MouseDown", MouseButtons.Left, 83, green);
         Help.Mouse(timeline, "MouseUp", MouseButtons.Left, 83, green);
         Assert.Equal(50, editor.layerVolume[0]);
