@@ -50,9 +50,8 @@ class DjOptions
             a += " --shader " + quote(Shaders);
         if (Sides != "")
             a += " --sides " + quote(Sides);
-        // Moves is appended unquoted, unlike every other value.
         if (Moves != "")
-            a += " --moves " + Moves;
+            a += " --moves " + quote(Moves);
         if (KeepProportions)
             a += " --keep-proportions";
         foreach (var t in Skin2)

@@ -182,9 +182,9 @@ internal static class GameArt
         }
         else if (format == 5 || format == 7 || format == 9)
         {
-            // Format 5 uses 8-byte DXT1 blocks, 7 and 9 16-byte DXT5; sizes under 4 still get one
-            // block.
-            int block = format == 5 ? 8 : 16, bw = Math.Max(1, w / 4), bh = Math.Max(1, h / 4);
+            // Format 5 uses 8-byte DXT1 blocks, 7 and 9 16-byte DXT5; a partial edge block, and
+            // so a size under 4, still gets a whole block.
+            int block = format == 5 ? 8 : 16, bw = (w + 3) / 4, bh = (h + 3) / 4;
             for (int by = 0; by < bh; by++)
                 for (int bx = 0; bx < bw; bx++)
                 {

@@ -73,7 +73,7 @@ class SongEditorForm : Form
         Controls.Add(main);
 
         var top1 = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true };
-        top1.Controls.Add(Btn("New", () => { if (Confirm()) { project = new SongProject(); guitar = null; green = blue = red = null; projectPath = null; ToFields(); } }));
+        top1.Controls.Add(Btn("New", () => { if (Confirm()) { StopPlay(); project = new SongProject(); guitar = null; green = blue = red = null; projectPath = null; ToFields(); } }));
         top1.Controls.Add(Btn("Open project...", OpenProject));
         top1.Controls.Add(Btn("Save project", () => SaveProject(false)));
         top1.Controls.Add(Btn("Green deck MP3...", () => PickMp3(0)));
@@ -659,8 +659,9 @@ class SongEditorForm : Form
         var stem = Mp3Stem.Load(path, out problem);
         if (stem == null) { MessageBox.Show(this, problem, Text); return false; }
         // the stem this one must match: the blue deck (or red layer) for the green,
-        // the green deck for the others; the guitar is checked on its own
-        Mp3Stem other = deck == 3 ? null : deck == 0 ? (blue ?? red) : green;
+        // the green deck for the others; the guitar is checked on its own. In one-song mode
+        // the blue deck is the green stem being replaced, so only the red layer counts.
+        Mp3Stem other = deck == 3 ? null : deck == 0 ? (project.OneSong ? red : blue ?? red) : green;
         // the guitar's MP3 must have the decks' sample rate
         if (deck == 3 && (green ?? blue) != null && (green ?? blue).Rate != stem.Rate)
         {
@@ -871,7 +872,9 @@ class SongEditorForm : Form
                 if (project.Show == null) project.Show = new List<ShowCue>();
                 projectPath = dlg.FileName;
                 // The old stems are cleared first so each LoadStem checks against the opened
-                // project's decks, not the last one's.
+                // project's decks, not the last one's; the decks are stopped before, while their
+                // players are still known.
+                StopPlay();
                 green = blue = red = guitar = null;
                 if (!string.IsNullOrEmpty(project.GuitarMp3) && File.Exists(project.GuitarMp3)) LoadStem(3, project.GuitarMp3);
                 // Green loads before blue and red because both of those are checked against the
@@ -915,8 +918,10 @@ class SongEditorForm : Form
         // crossfades or show cues isn't exported.
         if (!project.Notes.Any(n => n.Type <= 8)) { MessageBox.Show(this, "Place some notes first.", Text); return; }
         // Characters not allowed in file names become underscores, so the mix name can be used as
-        // the folder name.
+        // the folder name; so do the dots of a name of dots alone, which would name this folder
+        // or the one above it.
         string file = string.Join("_", (string.IsNullOrWhiteSpace(project.Name) ? "My mix" : project.Name).Split(Path.GetInvalidFileNameChars())).Trim();
+        if (file.Trim('.').Length == 0) file = file.Replace('.', '_');
         string targetX360 = Path.Combine(customSongsDir, file);
         string targetPs3 = null;                                    // DJ Hero 1's song folder, if it's wanted and found
         // A guitar part only exists in DJ Hero 1, so it forces that export even with the box

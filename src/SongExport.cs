@@ -762,8 +762,9 @@ internal static class SongExport {
             if (section == "Song")
             {
                 // A failed parse leaves the default (192 ticks per beat, offset 0) in place.
-                if (key == "Resolution") double.TryParse(value, NumberStyles.Float, inv, out resolution);
-                if (key == "Offset") double.TryParse(value.Trim('"'), NumberStyles.Float, inv, out offset);
+                double v;
+                if (key == "Resolution" && double.TryParse(value, NumberStyles.Float, inv, out v)) resolution = v;
+                if (key == "Offset" && double.TryParse(value.Trim('"'), NumberStyles.Float, inv, out v)) offset = v;
                 continue;
             }
             string[] parts = value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);

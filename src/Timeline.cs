@@ -191,8 +191,8 @@ class Timeline : Control
             for (int i = 0; i < ROWS.Length; i++)
             {
                 int y = RULER + i * rowH;
-                g.FillRectangle(new SolidBrush(i % 2 == 0 ? Color.FromArgb(32, 32, 35) : Color.FromArgb(28, 28, 30)),
-                                0, y, Width, rowH);
+                using (var rowBrush = new SolidBrush(i % 2 == 0 ? Color.FromArgb(32, 32, 35) : Color.FromArgb(28, 28, 30)))
+                    g.FillRectangle(rowBrush, 0, y, Width, rowH);
                 g.DrawString(ROWS[i], labelFont, labelBrush, 4, y + rowH / 2 - 7);
                 int laneDeck = LaneDeck(i);
                 if (laneDeck >= 0)
@@ -325,7 +325,7 @@ class Timeline : Control
             if (fret == 5) // star power: draw over the whole lane
             {
                 using (var b = new SolidBrush(Color.FromArgb(80, c))) g.FillRectangle(b, x, y + 3, Math.Max(6, x2 - x), rh - 6);
-                g.DrawRectangle(new Pen(c), x, y + 3, Math.Max(6, x2 - x), rh - 6);
+                using (var pen = new Pen(c)) g.DrawRectangle(pen, x, y + 3, Math.Max(6, x2 - x), rh - 6);
                 g.DrawString("star power", font, Brushes.White, x + 3, y + rh / 2 - 7);
                 return;
             }
@@ -366,7 +366,7 @@ class Timeline : Control
                 case FREE_SCRATCH_GREEN: case FREE_SCRATCH_BLUE:
                     using (var hold = new SolidBrush(Color.FromArgb(90, color)))
                         g.FillRectangle(hold, x, cy - 8, Math.Max(6, x2 - x), 16);
-                    g.DrawRectangle(new Pen(color), x, cy - 8, Math.Max(6, x2 - x), 16);
+                    using (var pen = new Pen(color)) g.DrawRectangle(pen, x, cy - 8, Math.Max(6, x2 - x), 16);
                     g.DrawString("free", font, Brushes.White, x + 2, cy - 7);
                     break;
                 case UP_GREEN:
@@ -378,7 +378,7 @@ class Timeline : Control
                     g.FillPolygon(brush, new[] { new Point(x, cy - 9), new Point(x + 7, cy), new Point(x, cy + 9), new Point(x - 7, cy) }); break; // ◆
                 case FREESTYLE_CF:
                     using (var fb = new SolidBrush(Color.FromArgb(80, color))) g.FillRectangle(fb, x, y + 3, Math.Max(6, x2 - x), rh - 6);
-                    g.DrawRectangle(new Pen(color), x, y + 3, Math.Max(6, x2 - x), rh - 6);
+                    using (var pen = new Pen(color)) g.DrawRectangle(pen, x, y + 3, Math.Max(6, x2 - x), rh - 6);
                     g.DrawString("free crossfade", font, Brushes.White, x + 3, y + rh / 2 - 7);
                     break;
                 case CF_RIGHT: case CF_MIDDLE: case CF_LEFT:

@@ -55,7 +55,7 @@ def words(*values):
 
 def fsm(width, height, fmt, colour):
     a, r, g, b = colour
-    blocks = max(1, width // 4) * max(1, height // 4)
+    blocks = ((width + 3) // 4) * ((height + 3) // 4)
     if fmt == 3:
         pixels = bytes((a, r, g, b)) * (width * height)
     elif fmt == 5:

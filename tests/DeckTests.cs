@@ -57,10 +57,11 @@ public class DeckTests
         Assert.Equal("The guitar's MP3 needs the decks' sample rate (44100 Hz); this one is 48000 Hz.", said.Single());
         Assert.True((bool)Help.Call(editor, "LoadStem", 3, Help.Mp3(d, "guitar.mp3", 50, bitrate: 11)));
 
-        // one song: the blue deck is the green stem, and follows a new one
+        // one song: the blue deck is the green stem, and follows a new one, whatever the old one's settings
         Help.Get<CheckBox>(editor, "oneSongBox").Checked = true;
         Assert.Same(editor.Stem(0), editor.Stem(1));
-        Assert.True((bool)Help.Call(editor, "LoadStem", 0, Help.Mp3(d, "song.mp3", 80)));
+        Help.Answering(DialogResult.OK, () => loaded = (bool)Help.Call(editor, "LoadStem", 0, Help.Mp3(d, "song.mp3", 80, bitrate: 11)));
+        Assert.True(loaded);
         Assert.Equal(80, editor.Stem(1).Frames);
         Help.Get<CheckBox>(editor, "oneSongBox").Checked = false;
         Assert.Null(editor.Stem(1));

@@ -108,7 +108,7 @@ public class ExportTests
     [Fact]
     public void ExportReplacesAnOlderCopyAndWritesTheInfoFilesAndFreestyleSounds()
     {
-        string songs = Help.Folder();
+        string songs = Directory.CreateDirectory(Path.Combine(Help.Folder(), "songs")).FullName;
         var editor = Help.Editor(songs, 2000);
         editor.ToolKind = "free";
         editor.PlaceAt(5, 4, 1, false, false);              // sample 0 first used 8 s in
@@ -150,5 +150,13 @@ public class ExportTests
         Help.Answering(DialogResult.OK, () => Help.Button(editor, "Export song...").PerformClick());
         Assert.False(File.Exists(Path.Combine(djh2, "CS_MYMIX", "Visual_Markup.xmk")));
         Assert.True(File.Exists(Path.Combine(djh2, "CS_MYMIX", "DJ_Expert.xmk")));
+
+        // a mix named ".." is a folder in custom songs, and the folder above is left alone
+        string above = Path.Combine(Path.GetDirectoryName(songs), "kept");
+        File.WriteAllText(above, "");
+        Help.Get<TextBox>(editor, "nameBox").Text = "..";
+        Help.Answering(DialogResult.OK, () => Help.Button(editor, "Export song...").PerformClick());
+        Assert.True(File.Exists(above));
+        Assert.True(File.Exists(Path.Combine(songs, "__", "DJH2", "Info for TRAC.csv")));
     }
 }

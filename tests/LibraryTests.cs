@@ -13,11 +13,11 @@ public class DjOptionsTests
     [Fact]
     public void AFullSetOfOptionsGivesTheArgumentLineInItsOrder()
     {
-        var o = new DjOptions { Name = "Kit", Bio = "Plays", Physics = "soft", Looks = "neon", Moves = "wave spin", Colliders = "c.json",
+        var o = new DjOptions { Name = "Kit", Bio = "Plays", Physics = "soft", Looks = "neon", Moves = "my moves.json", Colliders = "c.json",
             Shaders = "toon", FaceStrength = "0.5", Sides = "2", PaintedFile = "p.png", KeepProportions = true, Outfit2 = "o2", Floppy = 0.25 };
         o.Textures.Add("t.png"); o.MaterialTextures.Add("m.png"); o.Skin2.Add("s.png"); o.Outfit2Skin2.Add("os.png");
         Assert.Equal(" --name [Kit] --bio [Plays] --texture [t.png] --material-texture [m.png] --physics [soft] --floppy 0.25"
-            + " --colliders [c.json] --painted [p.png] --look [neon] --shader [toon] --sides [2] --moves wave spin --keep-proportions"
+            + " --colliders [c.json] --painted [p.png] --look [neon] --shader [toon] --sides [2] --moves [my moves.json] --keep-proportions"
             + " --skin2 [s.png] --outfit2 [o2] --outfit2-skin2 [os.png] --face-strength [0.5]", o.Arguments(Q));
     }
 

@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -27,6 +29,25 @@ public class PlaybackTests
         editor.TogglePlay();
         Assert.Equal("", Mci.Send("status deck1 position"));
         editor.StopPlay();
+    }
+
+    [Fact]
+    public void NewOrOpeningAProjectWhilePlayingStopsEveryDeck()
+    {
+        var editor = Help.Editor(Help.Folder());
+        string path = Path.Combine(Help.Folder(), "two decks.djhsong");
+        Help.Answering(DialogResult.OK, () => Help.Button(editor, "Save project").PerformClick(), path);
+        Assert.True((bool)Help.Call(editor, "LoadStem", 2, Help.Mp3(Help.Folder(), "red.mp3", 400)));
+        editor.TogglePlay();
+        Help.Answering(DialogResult.OK, () => Help.Button(editor, "Open project...").PerformClick(), path);
+        editor.TogglePlay();
+        Help.Button(editor, "New").PerformClick();
+        Assert.False(editor.Playing);
+        // the old red layer, left out of the opened project, and the decks that New cleared hold still
+        int red = Position("deck2"), green = Position("deck0");
+        Thread.Sleep(100);
+        Assert.Equal(red, Position("deck2"));
+        Assert.Equal(green, Position("deck0"));
     }
 
     [Fact]
