@@ -366,7 +366,7 @@ class VenueActors {
                 int ai = level < a.Anims.Length ? a.Anims[level] : -1;
                 // When the level has no clip (out of range or -1), the first valid clip of the
                 // actor is used; with none the actor stands in rest pose.
-                if (ai < 0 && a.Anims.Length > 0) ai = a.Anims.FirstOrDefault(x => x >= 0);
+                if (ai < 0 && a.Anims.Length > 0) ai = a.Anims.Where(x => x >= 0).DefaultIfEmpty(-1).First();
                 if (ai < 0) { key = a.Model + " rest"; }
                 else {
                     clip = Anims[ai];
@@ -396,9 +396,12 @@ class VenueActors {
             // Skins are shared by key, so the first instance with a new clipKey poses it and every
             // later instance reusing that key this frame skips the work.
             if (s.ShownKey != clipKey) {
+                // A skin posed before goes back to rest when its clip ends, as the DJ's does when
+                // a move is released.
+                bool posed = s.ShownKey != null;
                 s.ShownKey = clipKey;
                 if (clip != null) { Pose(m, clip, t, loop, s.Matrices, weight < 1 ? handoff : null, tb, weight); Apply(s); }
-                else if (s.Meshes[0].Positions == null || s.Meshes[0].Positions.Count == 0) Apply(RestSkin(s));
+                else if (posed || s.Meshes[0].Positions == null || s.Meshes[0].Positions.Count == 0) Apply(RestSkin(s));
                 // else: the bind pose is already written
             }
             // Geometry is only reassigned when the skin changes, as with dj actors that alternate

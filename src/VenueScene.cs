@@ -92,19 +92,23 @@ class VenueScene
         };
 
         // COLOR_0 is accepted as VEC3 or VEC4 and in byte, short or float
-        // form, and returned as byte RGB regardless.
+        // form, and returned as byte RGB regardless. Its view's byteStride,
+        // where there is one, steps from vertex to vertex (a byte or short
+        // VEC3 is padded to four-byte steps).
         Func<int, byte[]> colours = i =>
         {
             var a = (Dictionary<string, object>)accessors[i];
             int n = Convert.ToInt32(a["count"]), w = width((string)a["type"]);
             int comp = Convert.ToInt32(a["componentType"]);
-            int at = start(a);
+            int at = start(a), size = comp == 5126 ? 4 : comp == 5121 ? 1 : 2;
+            var v = (Dictionary<string, object>)views[Convert.ToInt32(a["bufferView"])];
+            int stride = v.ContainsKey("byteStride") ? Convert.ToInt32(v["byteStride"]) : w * size;
             var o = new byte[n * 3];
             for (int k = 0; k < n; k++)
                 for (int c = 0; c < 3; c++)
-                    o[3 * k + c] = comp == 5126 ? (byte)Math.Max(0f, Math.Min(255f, BitConverter.ToSingle(d, at + 4 * (k * w + c)) * 255f))
-                                 : comp == 5121 ? d[at + k * w + c]
-                                 :                (byte)(BitConverter.ToUInt16(d, at + 2 * (k * w + c)) >> 8);
+                    o[3 * k + c] = comp == 5126 ? (byte)Math.Max(0f, Math.Min(255f, BitConverter.ToSingle(d, at + k * stride + 4 * c) * 255f))
+                                 : comp == 5121 ? d[at + k * stride + c]
+                                 :                (byte)(BitConverter.ToUInt16(d, at + k * stride + 2 * c) >> 8);
             return o;
         };
 
@@ -202,11 +206,13 @@ class VenueScene
         };
 
         // A file with no scenes still has its nodes, so when there is no
-        // scene to walk from we walk them all as roots.
+        // scene to walk from we walk as roots those that are no node's child.
         IList sc = List(json, "scenes");
+        var children = new HashSet<int>(nodes.Cast<Dictionary<string, object>>().Where(x => x.ContainsKey("children"))
+            .SelectMany(x => Enumerable.Cast<object>((IEnumerable)x["children"]).Select<object, int>(Convert.ToInt32)));
         IEnumerable roots = sc.Count > 0
             ? ((Dictionary<string, object>)sc[0])["nodes"] as IEnumerable
-            : Enumerable.Cast<object>(Enumerable.Range(0, nodes.Count));
+            : Enumerable.Cast<object>(Enumerable.Range(0, nodes.Count).Where(i => !children.Contains(i)));
         foreach (object i in roots)
             walk(Convert.ToInt32(i), Matrix3D.Identity, null);
 

@@ -217,9 +217,10 @@ internal class VenueViewForm : System.Windows.Forms.Form
 
         djAt = booth.At;
         var audience = scene.Markers.Where(m => VenueScene.Kind(m.Group) == "crowd").ToList();
-        // With no crowd markers, the crowd is placed 8 units out along the booth's facing.
+        // With no crowd markers, the crowd is placed 8 units out along the booth's facing, or
+        // against it for a DJ marker, whose toCrowd below is that facing reversed.
         crowdAt = audience.Count > 0 ? new Point3D(audience.Average(m => m.At.X), audience.Average(m => m.At.Y), audience.Average(m => m.At.Z))
-                                     : djAt + new Vector3D(Math.Sin(booth.Yaw), 0, Math.Cos(booth.Yaw)) * 8;
+                                     : djAt + new Vector3D(Math.Sin(booth.Yaw), 0, Math.Cos(booth.Yaw)) * (VenueScene.Kind(booth.Group) == "dj" ? -8 : 8);
 
         // Towards the crowd: a DJ marker's own facing, else straight from the booth to the crowd.
         if (VenueScene.Kind(booth.Group) == "dj") toCrowd = new Vector3D(-Math.Sin(booth.Yaw), 0, -Math.Cos(booth.Yaw));
@@ -313,7 +314,7 @@ internal class VenueViewForm : System.Windows.Forms.Form
         var cheer = Last(bar, t => t >> 24 == 1);
         double sinceCheer = cheer != null ? (bar - cheer.Item1) * barSeconds : 10;
         if (cheer != null && sinceCheer < 2) why.Add("crowd cheers");
-        else if (ecstasy != null) why.Add("crowd energy " + ((ecstasy.Item2 & 0xFF) - 18));
+        else if (ecstasy != null) why.Add("crowd energy " + ((int)(ecstasy.Item2 & 0xFF) - 18));
 
         if (showFxBox.Checked && scene != null)
         {
@@ -544,9 +545,11 @@ internal class VenueViewForm : System.Windows.Forms.Form
                     { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = toolsDir ?? "." };
                     using (var p = Process.Start(psi))
                     {
-                        // The outputs are read to the end before waiting for the process, and they
-                        // become the error text when no model is written.
-                        string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                        // The outputs are read to the end before waiting for the process, the error
+                        // output alongside so neither pipe fills, and they become the error text when
+                        // no model is written.
+                        var err = p.StandardError.ReadToEndAsync();
+                        string output = p.StandardOutput.ReadToEnd() + err.Result;
                         p.WaitForExit();
                         if (!File.Exists(glb)) throw new Exception("the venue couldn't be read: " + output.Trim());
                     }
@@ -561,9 +564,10 @@ internal class VenueViewForm : System.Windows.Forms.Form
                 {
                     var psi = new ProcessStartInfo(pythonExe, "-I -B " + Arg(Path.Combine(toolsDir ?? ".", "venue_show.py")) + " " + Arg(x360) + " " + venue + " " + Arg(shows))
                     { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = toolsDir ?? "." };
-                    using (var p = Process.Start(psi)) { p.StandardOutput.ReadToEnd(); p.StandardError.ReadToEnd(); p.WaitForExit(); }
+                    using (var p = Process.Start(psi)) { var err = p.StandardError.ReadToEndAsync(); p.StandardOutput.ReadToEnd(); err.Wait(); p.WaitForExit(); }
                 }
-                if (File.Exists(shows)) cams = ReadCams(shows);
+                // A show file that can't be read leaves the venue without its cameras, and says so.
+                if (File.Exists(shows)) { try { cams = ReadCams(shows); } catch (Exception e) { error = e.Message; } }
 
                 string actorsPath = Path.Combine(cache, venue + " " + djId + " " + deckId + " actors2.bin");
                 if (!File.Exists(actorsPath) && !string.IsNullOrEmpty(x360) && Directory.Exists(x360))
@@ -573,7 +577,7 @@ internal class VenueViewForm : System.Windows.Forms.Form
                     this.BeginInvoke((Action)(() => { if (ticket == loading) status.Text = "Reading " + item + "'s crowd, dancers and DJ (once)..."; }));
                     var psi = new ProcessStartInfo(pythonExe, "-I -B " + Arg(Path.Combine(toolsDir ?? ".", "venue_actors.py")) + " " + Arg(x360) + " " + venue + " " + djId + " " + deckId + " " + Arg(actorsPath))
                     { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = toolsDir ?? "." };
-                    using (var p = Process.Start(psi)) { p.StandardOutput.ReadToEnd(); p.StandardError.ReadToEnd(); p.WaitForExit(); }
+                    using (var p = Process.Start(psi)) { var err = p.StandardError.ReadToEndAsync(); p.StandardOutput.ReadToEnd(); err.Wait(); p.WaitForExit(); }
                 }
                 // A people file that can't be read just leaves the venue without people.
                 if (File.Exists(actorsPath)) { try { people = VenueActors.Load(actorsPath); } catch { people = null; } }
@@ -589,7 +593,7 @@ internal class VenueViewForm : System.Windows.Forms.Form
                             this.BeginInvoke((Action)(() => { if (ticket == loading) status.Text = "Reading " + item + "'s crowd, dancers and DJ (once)..."; }));
                             var psi = new ProcessStartInfo(pythonExe, "-I -B " + Arg(Path.Combine(toolsDir ?? ".", "venue_actors.py")) + " " + Arg(src) + " " + venue + " djh1 " + djId + " " + Arg(a))
                             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = toolsDir ?? "." };
-                            using (var p = Process.Start(psi)) { p.StandardOutput.ReadToEnd(); p.StandardError.ReadToEnd(); p.WaitForExit(); }
+                            using (var p = Process.Start(psi)) { var err = p.StandardError.ReadToEndAsync(); p.StandardOutput.ReadToEnd(); err.Wait(); p.WaitForExit(); }
                         }
                     }
                     if (File.Exists(a)) { try { people = VenueActors.Load(a); } catch { people = null; } }
@@ -597,6 +601,9 @@ internal class VenueViewForm : System.Windows.Forms.Form
             }
             catch (Exception e) { error = e.Message; }
 
+            // A window closed while its venue was loading has nowhere to show it.
+            try
+            {
             this.BeginInvoke((Action)(() =>
             {
                 if (ticket != loading || IsDisposed) return;
@@ -606,8 +613,10 @@ internal class VenueViewForm : System.Windows.Forms.Form
                 // Once real people are shown, the marker boxes are turned off by default.
                 if (actors != null) markersBox.Checked = false;     // the people are the markers, properly
                 Show(loaded, true);
-                status.Text = item + ": " + loaded.Parts.Sum(x => x.Tri.Length / 3) + " triangles";
+                status.Text = item + ": " + loaded.Parts.Sum(x => x.Tri.Length / 3) + " triangles" + (error == null ? "" : " (" + error + ")");
             }));
+            }
+            catch (InvalidOperationException) { }
         }) { IsBackground = true }.Start();
     }
 
