@@ -24,9 +24,9 @@ internal static class SongExport {
     /// <summary>
     /// Guitar types run from 2000 to 2039.
     /// </summary>
-    public static bool IsGuitar(int type) { return type >= SongExport.GUITAR && type < SongExport.GUITAR + 8 * 5; }
-    public static int GuitarDiff(int type) { return (type - SongExport.GUITAR) / SongExport.CF_CENTRE; }
-    public static int GuitarFret(int type) { return (type - SongExport.GUITAR) % SongExport.CF_CENTRE; }
+    public static bool IsGuitar(int type) { return type >= GUITAR && type < GUITAR + 4 * 10; }
+    public static int GuitarDiff(int type) { return (type - GUITAR) / 10; }
+    public static int GuitarFret(int type) { return (type - GUITAR) % 10; }
     /// <summary>
     /// Standard reflected CRC-32 (polynomial 0xEDB88320, initial and final value 0xFFFFFFFF). It
     /// starts at "from" so a header can leave its own checksum slot out of the sum.
@@ -150,7 +150,7 @@ internal static class SongExport {
         {
             // A free scratch is written as freestyle sample 2 or 7 (SAMPLE_GREEN/SAMPLE_BLUE) plus
             // a scratch zone on its deck. Both are at least 1/16 bar long.
-            R.Add(new SongNote { Bar = n.Bar, Type = FREESTYLE, Length = Math.Max(n.Length, 1.0 / 16), Text = ( n.Type == FREE_SCRATCH_G ? 2 : 7 ).ToString() });
+            R.Add(new SongNote { Bar = n.Bar, Type = FREESTYLE, Length = Math.Max(n.Length, 1.0 / 16), Text = (n.Type == FREE_SCRATCH_G ? SAMPLE_GREEN : SAMPLE_BLUE).ToString() });
             R.Add(new SongNote { Bar = n.Bar, Type = n.Type == FREE_SCRATCH_G ? ZONE_G : ZONE_B, Length = Math.Max(n.Length, 1.0 / 16) });
         }
         foreach (SongNote f in all.Where(n => n.Type == FREE_FADE))
@@ -158,8 +158,8 @@ internal static class SongExport {
             // A free fade becomes a run of 1/8-bar FREE_SCRATCH_G records, with the last one cut
             // to the fade end, and one FREE_SCRATCH_B spanning it all. A 0.3-bar fade gives
             // lengths 0.125, 0.125 and 0.05.
-            for (double s = 0; s < f.Length - 1e-6; s += 0.5 / 4)
-                R.Add(new SongNote { Bar = f.Bar + s, Type = FREE_SCRATCH_G, Length = Math.Min(0.5 / 4, f.Length - s) });
+            for (double s = 0; s < f.Length - 1e-6; s += 1.0 / 8)
+                R.Add(new SongNote { Bar = f.Bar + s, Type = FREE_SCRATCH_G, Length = Math.Min(1.0 / 8, f.Length - s) });
             R.Add(new SongNote { Bar = f.Bar, Type = FREE_SCRATCH_B, Length = f.Length });
         }
 
@@ -214,7 +214,7 @@ internal static class SongExport {
             // parse as an unsigned integer. Everything else carries 100.
             rec(n.Bar, (uint)n.Type, n.Length, n.Type <= TAP_R ? 0
                 : n.Type == FREESTYLE ? uint.Parse(n.Text ?? "0")
-                : (uint)100);
+                : 100);
         }
         while (mi < order.Count) { rec(order[mi].Item1, order[mi].Item2, 0, order[mi].Item3); mi++; }
 
@@ -585,15 +585,15 @@ internal static class SongExport {
         File.WriteAllText(Path.Combine(djh2, "Info for freestyle sounds.txt"), sb.ToString(), new UTF8Encoding(false));
     }
 
-    public static System.Collections.Generic.List<SongNote> GuitarNotes(SongProject p, int diff)
+    public static List<SongNote> GuitarNotes(SongProject p, int diff)
     {
         var chart = p.Notes.Where(n => IsGuitar(n.Type) && GuitarDiff(n.Type) == diff).ToList();
         // A difficulty with its own notes is used as it is; otherwise it is reduced from the one above.
         if (chart.Any(n => GuitarFret(n.Type) < 5) || diff == 3) return chart;
-        System.Collections.Generic.List<SongNote> beneath = GuitarNotes(p, diff + 1), five = new System.Collections.Generic.List<SongNote>();
+        List<SongNote> above = GuitarNotes(p, diff + 1), five = new List<SongNote>();
         // Fret-5 notes of the difficulty above are copied unchanged.
-        foreach (SongNote n in beneath.Where(n => GuitarFret(n.Type) == 5))
-            five.Add(new SongNote { Bar = n.Bar, Type = GUITAR + diff * CF_CENTRE + 5, Length = n.Length });
+        foreach (SongNote n in above.Where(n => GuitarFret(n.Type) == 5))
+            five.Add(new SongNote { Bar = n.Bar, Type = GUITAR + diff * 10 + 5, Length = n.Length });
         // Easy keeps frets 0..2 and one note per chord, at least 1/4 bar apart. Medium keeps frets
         // 0..3, two notes, 1/8 bar apart. Hard keeps 0..4 and up to five notes with no spacing.
         int maxFret = diff == 0 ? 2 : diff == 1 ? 3 : 4;
@@ -601,7 +601,7 @@ internal static class SongExport {
         double within = diff == 0 ? 0.25 : diff == 1 ? 0.125 : 0;
         double last = -10;
         // Notes are grouped as chords by bar rounded to 4 decimals.
-        foreach (var g in beneath.Where(n => GuitarFret(n.Type) < 5).GroupBy(n => Math.Round(n.Bar, 4)).OrderBy(g => g.Key))
+        foreach (var g in above.Where(n => GuitarFret(n.Type) < 5).GroupBy(n => Math.Round(n.Bar, 4)).OrderBy(g => g.Key))
         {
             if (g.Key - last < within - 1e-6) continue;
             last = g.Key;
@@ -612,7 +612,7 @@ internal static class SongExport {
             // Forced marks survive only on hard.
             bool hopo = diff >= 2 && g.Any(n => n.Text == "hopo");
             foreach (int f in frets)
-                five.Add(new SongNote { Bar = g.Key, Type = GUITAR + diff * CF_CENTRE + f, Length = len, Text = hopo ? "hopo" : null });
+                five.Add(new SongNote { Bar = g.Key, Type = GUITAR + diff * 10 + f, Length = len, Text = hopo ? "hopo" : null });
         }
         return five;
     }
@@ -627,7 +627,7 @@ internal static class SongExport {
             int type = n.Type;
             // The free-scratch records (freestyle samples 2 and 7 and the zone at the same bar on
             // the same deck) are left out of this format.
-            if (type == FREESTYLE && (n.Text == 2.ToString() || n.Text == 7.ToString())) continue;
+            if (type == FREESTYLE && (n.Text == SAMPLE_GREEN.ToString() || n.Text == SAMPLE_BLUE.ToString())) continue;
             // This compares (s is green) == (zone is green), so only the zone on the matching deck
             // is dropped.
             if ((type == ZONE_G || type == ZONE_B) && sc.Any(s => Math.Abs(s.Bar - n.Bar) < 1e-6 && s.Type == FREE_SCRATCH_G == (type == ZONE_G))) continue;
@@ -822,13 +822,13 @@ internal static class SongExport {
                     if (fret <= 4)
                     {
                         // Sustains of a quarter beat or less are written as 1/32 bar.
-                        notes.Add(new SongNote { Bar = bar, Type = GUITAR + diff * CF_CENTRE + fret, Length = sustain > resolution / 4 ? endBar - bar : 0.03125,
+                        notes.Add(new SongNote { Bar = bar, Type = GUITAR + diff * 10 + fret, Length = sustain > resolution / 4 ? endBar - bar : 0.03125,
                             Text = forced.Contains(tick) ? "hopo" : null });
                         count++;
                     }
                 }
                 else if (ev[1] == "S" && ev[2] == "2")
-                    notes.Add(new SongNote { Bar = bar, Type = GUITAR + diff * CF_CENTRE + 5, Length = Math.Max(0.25, endBar - bar) });
+                    notes.Add(new SongNote { Bar = bar, Type = GUITAR + diff * 10 + 5, Length = Math.Max(0.25, endBar - bar) });
             }
             found.Add(names[diff].Replace("Single", "") + " " + count);
         }
