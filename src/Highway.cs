@@ -92,10 +92,10 @@ class Highway : Control
         // or before the time, or -1 when the time comes before every marker.
         int i = this.fadeTimes.BinarySearch(seconds); if (i < 0) i = ~i - 1;
         // Before the first marker the side value is 10, so neither side lane is out.
-        int side = i >= 0 ? this.fadeSides[i] : 10;
+        int side = i >= 0 ? this.fadeSides[i] : SongExport.CF_CENTRE;
         // Side 11 puts the green lane out and side 9 puts the blue lane out; any other value keeps
         // both in. The red lane never moves.
-        return lane == 0 ? (side == 11 ? 1.0 : 0.0) : (side == 9 ? 1.0 : 0.0);
+        return lane == 0 ? (side == SongExport.CF_LEFT ? 1.0 : 0.0) : (side == SongExport.CF_RIGHT ? 1.0 : 0.0);
     }
 
     private double LaneX(int lane, double bar)
@@ -123,7 +123,7 @@ class Highway : Control
         {
             // Only type 27 notes push the green button and only type 28 notes push the blue one;
             // the red lane is taken by neither test and keeps the eased value.
-            if ((lane == 0 && n.Type != 27) || (lane == 2 && n.Type != 28)) continue;
+            if ((lane == 0 && n.Type != SongExport.SPIKE_L) || (lane == 2 && n.Type != SongExport.SPIKE_R)) continue;
             double t0 = this.editor.BarToSeconds(n.Bar), t1 = this.editor.BarToSeconds(n.Bar + 0.0625);
             if (now < t0 - 0.02 || now > t1 + 0.02) continue;
             // A tent that rises over 0.02 s before the note, stays at 1, and falls over 0.02 s
@@ -176,12 +176,11 @@ class Highway : Control
             // widens from half to full on the new one, so the two pieces hand over across the
             // 0.0813 span.
             double[] h = { 1, 0.775, 0.725, 0.5 };
-            double[] ys2 = { 0, 0.0366, 0.0449, 0.0813 };
             double[] h2 = { 0.5, 0.725, 0.775, 1 };
             for (int j = 0; j < 3; j++)
             {
                 Quad(streams, c, Blend.Lane, near, far, x0 - d, py + ys[j] * sc, uC0, h[j], x0 + d, py + ys[j] * sc, uC1, h[j], x0 + d, py + ys[j + 1] * sc, uC1, h[j + 1], x0 - d, py + ys[j + 1] * sc, uC0, h[j + 1]);
-                Quad(streams, c, Blend.Lane, near, far, x1 - d, py + ys2[j] * sc, uC1, h2[j], x1 + d, py + ys2[j] * sc, uC0, h2[j], x1 + d, py + ys2[j + 1] * sc, uC0, h2[j + 1], x1 - d, py + ys2[j + 1] * sc, uC1, h2[j + 1]);
+                Quad(streams, c, Blend.Lane, near, far, x1 - d, py + ys[j] * sc, uC1, h2[j], x1 + d, py + ys[j] * sc, uC0, h2[j], x1 + d, py + ys[j + 1] * sc, uC0, h2[j + 1], x1 - d, py + ys[j + 1] * sc, uC1, h2[j + 1]);
             }
             // The next straight piece starts above the crossover.
             from = py + 0.0813 * sc;
@@ -504,15 +503,15 @@ class Highway : Control
             double tHead = this.editor.BarToSeconds(n.Bar), tTail = this.editor.BarToSeconds(n.Bar + Math.Max(n.Length, 0.0625));
             if (tTail < tMin || tHead > tMax) continue;
             double ya = Math.Max(-0.13, TimeToY(tHead)), yz = Math.Min(1.72, TimeToY(tTail));
-            if (n.Type == 12 || n.Type == 13 || n.Type == 22)
+            if (n.Type == SongExport.FX_G || n.Type == SongExport.FX_B || n.Type == SongExport.FX_ALL)
             {
                 // Type 12 lights only the green lane, type 13 only the blue, and type 22 all
                 // three.
-                int lo = n.Type == 13 ? 2 : 0, hi = n.Type == 12 ? 0 : 2;
+                int lo = n.Type == SongExport.FX_B ? 2 : 0, hi = n.Type == SongExport.FX_G ? 0 : 2;
                 for (int l = lo; l <= hi; l++)
                     LaneStrip(blank, Color.FromArgb(70, LANE_COLOURS[l]), Blend.Add, 1.0668, 1.4147, l, ya, yz, 0.07, 0, 1, 0, 0);
             }
-            else if (n.Type == 15)
+            else if (n.Type == SongExport.EUPHORIA)
             {
                 // Euphoria: a wide glow on the middle lane and filaments across the lanes
                 // on every other beat.
@@ -537,19 +536,19 @@ class Highway : Control
                     }
                 }
             }
-            else if (n.Type == 17)
+            else if (n.Type == SongExport.FREE_FADE)
             {
                 // Scratch bases from the red deck out to both side lanes.
-                double ya2 = TimeToY(tHead), yb2 = TimeToY(tTail);
+                double headY = TimeToY(tHead), tailY = TimeToY(tTail);
                 // Each end tab is at most 0.064 high and at most half the note, so the two tabs
                 // never overlap.
-                double tabH = Math.Min(0.064, (yb2 - ya2) / 2);
+                double tabH = Math.Min(0.064, (tailY - headY) / 2);
                 double u0 = 0.15625, u1 = 0.84375;
                 foreach (int side in new[] { 0, 2 })
                 {
                     Color col = LANE_COLOURS[side];
                     if (bases.Px == null) { LaneStrip(blank, Color.FromArgb(70, col), Blend.Add, 1.0668, 1.4147, side, ya, yz, 0.12, 0, 1, 0, 0); continue; }
-                    Action<double, double, double, double> base30 = (from, to, va, vb) =>
+                    Action<double, double, double, double> baseStrip = (from, to, va, vb) =>
                     {
                         // Clipping happens here per segment; the tab positions above are computed
                         // from the unclipped head and tail so the tabs stay at the note's ends.
@@ -570,20 +569,20 @@ class Highway : Control
                         }
                     };
                     // The tabs use v from 0.792 to 1 and back; the middle holds v at 1.
-                    base30(ya2, ya2 + tabH, 0.792, 1);
-                    if (yb2 - tabH > ya2 + tabH) base30(ya2 + tabH, yb2 - tabH, 1, 1);
-                    base30(yb2 - tabH, yb2, 1, 0.792);
+                    baseStrip(headY, headY + tabH, 0.792, 1);
+                    if (tailY - tabH > headY + tabH) baseStrip(headY + tabH, tailY - tabH, 1, 1);
+                    baseStrip(tailY - tabH, tailY, 1, 0.792);
                 }
             }
-            else if (n.Type == 16 || n.Type == 31 || n.Type == 32)
+            else if (n.Type == SongExport.FREESTYLE || n.Type == SongExport.FREE_SCRATCH_G || n.Type == SongExport.FREE_SCRATCH_B)
             {
                 // Held rails on one deck: the base art along the lane, in the lane's colour.
-                int lane = n.Type == 16 ? 1 : n.Type == 31 ? 0 : 2;
+                int lane = n.Type == SongExport.FREESTYLE ? 1 : n.Type == SongExport.FREE_SCRATCH_G ? 0 : 2;
                 // The red rail uses the scratch base sheet; the side rails use the square sheet.
-                Tex sheet = n.Type == 16 ? bases : squares;
+                Tex sheet = n.Type == SongExport.FREESTYLE ? bases : squares;
                 if (sheet.Px == null) { LaneStrip(blank, Color.FromArgb(90, LANE_COLOURS[lane]), Blend.Add, 1.0668, 1.4147, lane, ya, yz, 0.12, 0, 1, 0, 0); continue; }
-                double sy2 = TimeToY(tHead), sz2 = TimeToY(tTail);
-                double tab = Math.Min(0.064, (sz2 - sy2) / 2);
+                double headY = TimeToY(tHead), tailY = TimeToY(tTail);
+                double tab = Math.Min(0.064, (tailY - headY) / 2);
                 double u0 = 0.15625, u1 = 0.84375;
                 Action<double, double, double, double> baseStrip = (from, to, va, vb) =>
                 {
@@ -598,12 +597,12 @@ class Highway : Control
                             cB + SWING_W, yB, u1, v1, cB - SWING_W, yB, u0, v1);
                     }
                 };
-                baseStrip(sy2, sy2 + tab, 0.792, 1);
+                baseStrip(headY, headY + tab, 0.792, 1);
                 // The middle of a rail is a straight strip and is clipped to the view; the tabs
                 // are only skipped when entirely off screen.
-                if (sz2 - tab > sy2 + tab) LaneStrip(sheet, LANE_COLOURS[lane], Blend.Lane, 1.0668, 1.4147, lane,
-                    Math.Max(-0.13, sy2 + tab), Math.Min(1.72, sz2 - tab), 0.12, u0, u1, 0, 1);
-                baseStrip(sz2 - tab, sz2, 1, 0.792);
+                if (tailY - tab > headY + tab) LaneStrip(sheet, LANE_COLOURS[lane], Blend.Lane, 1.0668, 1.4147, lane,
+                    Math.Max(-0.13, headY + tab), Math.Min(1.72, tailY - tab), 0.12, u0, u1, 0, 1);
+                baseStrip(tailY - tab, tailY, 1, 0.792);
             }
         }
         // The three lanes.
@@ -623,7 +622,7 @@ class Highway : Control
         foreach (int lane in new[] { 0, 2 })
         {
             List<SongNote> scratches = project.Notes
-                .Where(s => s.Type >= 3 && s.Type <= 8 && (s.Type % 2 == 1) == (lane == 0))
+                .Where(s => s.Type >= SongExport.UP_G && s.Type <= SongExport.ANY_B && (s.Type % 2 == 1) == (lane == 0))
                 .OrderBy(s => s.Bar).ToList();
             int start = 0;
             while (start < scratches.Count)
@@ -649,11 +648,11 @@ class Highway : Control
         foreach (var n in this.editor.Project.Notes)
         {
             // Only tap notes (types 0..2) longer than 0.05 bar get a held plinth.
-            if (n.Type > 2 || n.Length <= 0.05) continue;
+            if (n.Type > SongExport.TAP_R || n.Length <= 0.05) continue;
             double t0 = this.editor.BarToSeconds(n.Bar), t1 = this.editor.BarToSeconds(n.Bar + n.Length);
             if (t1 < tMin || t0 > tMax) continue;
             // Type 0 is green, type 2 red, type 1 blue.
-            int lane = n.Type == 0 ? 0 : n.Type == 2 ? 1 : 2;
+            int lane = n.Type == SongExport.TAP_G ? 0 : n.Type == SongExport.TAP_R ? 1 : 2;
             Color c = LANE_COLOURS[lane];
             double y0 = Math.Max(-0.13, TimeToY(t0)), y1 = Math.Min(1.72, TimeToY(t1));
             PlinthStrip(plinthsTex, c, 1.0668, 1.4147, lane, y0, y1, 0.098, -0.021484375, 0.146484375, 127, 127, 0.038, 127, 127, 0.0375);
@@ -686,15 +685,15 @@ class Highway : Control
         if (streams.Px != null)
             foreach (var n in this.editor.Project.Notes)
             {
-                int lane = n.Type <= 2 ? (n.Type == 0 ? 0 : n.Type == 2 ? 1 : 2)
-                    : n.Type <= 8 ? (n.Type % 2 == 1 ? 0 : 2)
-                    : n.Type == 31 || n.Type == 32 ? (n.Type == 31 ? 0 : 2)
-                    : n.Type == 16 ? 1 : -1;
+                int lane = n.Type <= SongExport.TAP_R ? (n.Type == SongExport.TAP_G ? 0 : n.Type == SongExport.TAP_R ? 1 : 2)
+                    : n.Type <= SongExport.ANY_B ? (n.Type % 2 == 1 ? 0 : 2)
+                    : n.Type == SongExport.FREE_SCRATCH_G || n.Type == SongExport.FREE_SCRATCH_B ? (n.Type == SongExport.FREE_SCRATCH_G ? 0 : 2)
+                    : n.Type == SongExport.FREESTYLE ? 1 : -1;
                 if (lane < 0) continue;
                 double t0 = this.editor.BarToSeconds(n.Bar), t1 = this.editor.BarToSeconds(n.Bar + n.Length);
                 // Only tap holds and rails (types 16 and up) count as held; a held note lights at
                 // 0.7 for as long as the cursor is inside it.
-                bool held = n.Length > 0.05 && (n.Type <= 2 || n.Type >= 16) && Now >= t0 && Now <= t1;
+                bool held = n.Length > 0.05 && (n.Type <= SongExport.TAP_R || n.Type >= SongExport.FREESTYLE) && Now >= t0 && Now <= t1;
                 double ago = Now - t0;
                 if (!held && (ago < 0 || ago > 0.25)) continue;
                 // A plain strike fades out linearly over 0.25 s.
@@ -722,13 +721,13 @@ class Highway : Control
                     X + CATCHERS[v + 13], CATCH_Y + CATCHERS[v + 14], CATCHERS[v + 15] / 1024, CATCHERS[v + 16] / 512);
             }
         // The gems, far ones first, layered from the gem sheet.
-        foreach (var n in project.Notes.Where(k => k.Type <= 8).OrderByDescending(k => k.Bar))
+        foreach (var n in project.Notes.Where(k => k.Type <= SongExport.ANY_B).OrderByDescending(k => k.Bar))
         {
             double t0 = this.editor.BarToSeconds(n.Bar);
             if (t0 < tMin || t0 > tMax) continue;
             if (this.editor.Playing && t0 < Now - 0.02) continue; // struck notes are not drawn while playing
             double y = TimeToY(t0);
-            int lane = n.Type <= 2 ? (n.Type == 0 ? 0 : n.Type == 2 ? 1 : 2) : (n.Type % 2 == 1 ? 0 : 2);
+            int lane = n.Type <= SongExport.TAP_R ? (n.Type == SongExport.TAP_G ? 0 : n.Type == SongExport.TAP_R ? 1 : 2) : (n.Type % 2 == 1 ? 0 : 2);
             double x = LaneXAtY(lane, y);
             Color c = LANE_COLOURS[lane];
             if (gems.Px == null) { Quad(blank, c, Blend.Alpha, 1.0668, 1.4147, x - 0.03, y + 0.03, 0, 0, x + 0.03, y + 0.03, 0, 0, x + 0.03, y - 0.03, 0, 0, x - 0.03, y - 0.03, 0, 0); continue; }
@@ -747,7 +746,7 @@ class Highway : Control
                 // lift must go back to 0, or everything drawn later would be offset.
                 lift = 0;
             };
-            if (n.Type <= 2)
+            if (n.Type <= SongExport.TAP_R)
             {
                 // Tap gem: coloured base, white rim, coloured face, and a centre that marks a hold.
                 gem(0, 0, c, Blend.Alpha, 0.0778, false);
@@ -759,10 +758,10 @@ class Highway : Control
             else
             {
                 // Scratch gem, flipped by its direction.
-                bool opposite = n.Type == 3 || n.Type == 4;
+                bool opposite = n.Type == SongExport.UP_G || n.Type == SongExport.UP_B;
                 // Types 7 and 8 use a single white cell; the other scratches use two layers
                 // flipped vertically by direction.
-                if (n.Type >= 7) gem(1, 0, Color.White, Blend.Alpha, 0.07, false);
+                if (n.Type >= SongExport.ANY_G) gem(1, 0, Color.White, Blend.Alpha, 0.07, false);
                 else
                 {
                     gem(1, 2, c, Blend.Alpha, 0.0636, !opposite);
@@ -772,20 +771,20 @@ class Highway : Control
         }
         // Fade notes: arrows from the lane towards the side it fades to.
         if (streams.Px != null)
-            foreach (var n in project.Notes.Where(x => x.Type >= 27 && x.Type <= 29))
+            foreach (var n in project.Notes.Where(x => x.Type >= SongExport.SPIKE_L && x.Type <= SongExport.SPIKE_C))
             {
                 double t = this.editor.BarToSeconds(n.Bar);
                 if (t < tMin || t > tMax) continue;
                 double y = TimeToY(t);
-                int lane = n.Type == 27 ? 0 : (n.Type == 28 ? 2 : 1);
-                double steel = LaneXAtY(lane, y);
+                int lane = n.Type == SongExport.SPIKE_L ? 0 : (n.Type == SongExport.SPIKE_R ? 2 : 1);
+                double laneX = LaneXAtY(lane, y);
                 // Type 29 draws arrows to both sides from the red lane; 27 points left from green
                 // and 28 points right from blue.
-                foreach (double s in n.Type == 29 ? new[] { -1.0, 1.0 } : new[] { n.Type == 27 ? -1.0 : 1.0 })
+                foreach (double s in n.Type == SongExport.SPIKE_C ? new[] { -1.0, 1.0 } : new[] { n.Type == SongExport.SPIKE_L ? -1.0 : 1.0 })
                 {
-                    double cx = steel + s * 0.115;
+                    double cx = laneX + s * 0.115;
                     double h = 0.018;
-                    Quad(streams, LANE_COLOURS[lane], Blend.Lane, 1.0668, 1.4147, steel, y + h, 0.353515625, 0.0, cx, y + h, 0.400390625, 0.0, cx, y - h, 0.400390625, 0.1953125, steel, y - h, 0.353515625, 0.1953125);
+                    Quad(streams, LANE_COLOURS[lane], Blend.Lane, 1.0668, 1.4147, laneX, y + h, 0.353515625, 0.0, cx, y + h, 0.400390625, 0.0, cx, y - h, 0.400390625, 0.1953125, laneX, y - h, 0.353515625, 0.1953125);
                 }
             }
         // Bloom on the raw pixels, before the text.
@@ -815,7 +814,7 @@ class Highway : Control
         // The size of the reduced grid is rounded up so the right and bottom edge pixels have a
         // cell.
         int w = (fw + S - 1) / S, h = (fh + S - 1) / S;
-        float[] bx = new float[w * h], bg = new float[w * h], bs = new float[w * h];
+        float[] br = new float[w * h], bg = new float[w * h], bb = new float[w * h];
         for (int py = 0; py < fh; py++)
             for (int px = 0; px < fw; px++)
             {
@@ -825,20 +824,20 @@ class Highway : Control
                 // Only luminance above 0.55 glows, scaled to 0..1; dividing by S*S averages the 16
                 // pixels that fall into one cell.
                 float add = Math.Max(0, lum - 0.55f) / 0.45f / S / S;
-                bx[i] += r * add; bg[i] += g * add; bs[i] += b * add;
+                br[i] += r * add; bg[i] += g * add; bb[i] += b * add;
             }
         // Two passes of box blur make the glow closer to a Gaussian.
         for (int pass = 0; pass < 2; pass++)
         {
-            Blur(bx, w, h); Blur(bg, w, h); Blur(bs, w, h);
+            Blur(br, w, h); Blur(bg, w, h); Blur(bb, w, h);
         }
         for (int py = 0; py < fh; py++)
             for (int px = 0; px < fw; px++)
             {
                 int i = (py / S) * w + px / S, c = frame[py * fw + px];
-                int r = Math.Min(255, ((c >> 16) & 255) + (int) (bx[i] * 255 * 0.9f));
+                int r = Math.Min(255, ((c >> 16) & 255) + (int) (br[i] * 255 * 0.9f));
                 int g = Math.Min(255, ((c >> 8) & 255) + (int) (bg[i] * 255 * 0.9f));
-                int b = Math.Min(255, (c & 255) + (int) (bs[i] * 255 * 0.9f));
+                int b = Math.Min(255, (c & 255) + (int) (bb[i] * 255 * 0.9f));
                 // The original alpha is kept; the added glow is clamped at 255 per channel.
                 frame[py * fw + px] = (int) (c & 0xFF000000) | (r << 16) | (g << 8) | b;
             }
@@ -910,12 +909,12 @@ class Highway : Control
             SongNote overlap = null;
             foreach (SongNote n in p.Notes)
             {
-                // Type 1000 is never deleted here.
-                if (n.Type == 1000) continue;
+                // Section markers are never deleted here.
+                if (n.Type == SongExport.SECTION) continue;
                 // The lane a note belongs to; types not in any list are lane-less and can only be
                 // hit through their span.
-                int nl = n.Type == 0 || n.Type == 3 || n.Type == 5 || n.Type == 7 || n.Type == 27 ? 0
-                    : (n.Type == 2 || n.Type == 29 ? 1 : (n.Type == 1 || n.Type == 4 || n.Type == 6 || n.Type == 8 || n.Type == 28 ? 2 : -1));
+                int nl = n.Type == SongExport.TAP_G || n.Type == SongExport.UP_G || n.Type == SongExport.DOWN_G || n.Type == SongExport.ANY_G || n.Type == SongExport.SPIKE_L ? 0
+                    : (n.Type == SongExport.TAP_R || n.Type == SongExport.SPIKE_C ? 1 : (n.Type == SongExport.TAP_B || n.Type == SongExport.UP_B || n.Type == SongExport.DOWN_B || n.Type == SongExport.ANY_B || n.Type == SongExport.SPIKE_R ? 2 : -1));
                 double db = Math.Abs(n.Bar - bar);
                 if (nl == lane && db < best) { best = db; hit = n; }
                 // A section covers a span: clicking anywhere along it hits it.
@@ -927,13 +926,13 @@ class Highway : Control
         }
         else if (e.Button == MouseButtons.Left)
         {
-            // Tool kinds map to the place types 3, 4 and 5; any other tool places the clicked
-            // lane's number.
-            int type = (this.editor.ToolKind == "cfl" || this.editor.ToolKind == "cfc"
+            // Tool kinds map to the place rows 3, 4 and 5; any other tool places on the clicked
+            // lane's row.
+            int row = (this.editor.ToolKind == "cfl" || this.editor.ToolKind == "cfc"
                      || this.editor.ToolKind == "cfr" || this.editor.ToolKind == "spike")
                 ? 3 : (this.editor.ToolKind == "fx" ? 4
                      : (this.editor.ToolKind == "euph" || this.editor.ToolKind == "free" ? 5 : lane));
-            string msg = this.editor.PlaceAt(type, bar, 1, lane == 1, lane == 2);
+            string msg = this.editor.PlaceAt(row, bar, 1, lane == 1, lane == 2);
             if (msg != null) this.editor.Say(msg);
         }
     }

@@ -255,10 +255,10 @@ class Timeline : Control
                 if (row == -2 || row >= ROWS.Length) continue;
                 if (row < 0)
                 {
-                    using (var pen = new SolidBrush(Color.FromArgb(255, 200, 120)))
+                    using (var brush = new SolidBrush(Color.FromArgb(255, 200, 120)))
                     {
-                        g.FillRectangle(pen, x, 0, 2, RULER);
-                        g.DrawString(m.Text ?? "", labelFont, pen, x + 3, 9);
+                        g.FillRectangle(brush, x, 0, 2, RULER);
+                        g.DrawString(m.Text ?? "", labelFont, brush, x + 3, 9);
                     }
                     continue;
                 }
@@ -345,11 +345,11 @@ class Timeline : Control
         // Types not listed here, including SPIKE_MIDDLE and CF_MIDDLE, are drawn grey.
         var color = n.Type == TAP_GREEN || n.Type == UP_GREEN || n.Type == DOWN_GREEN || n.Type == ANY_GREEN
                  || n.Type == CF_LEFT || n.Type == SPIKE_LEFT || n.Type == FX_GREEN || n.Type == FREE_SCRATCH_GREEN
-                  ? Color.FromArgb(60, 200, 80)
+                  ? GREEN
            : n.Type == TAP_BLUE || n.Type == UP_BLUE || n.Type == DOWN_BLUE || n.Type == ANY_BLUE
                  || n.Type == CF_RIGHT || n.Type == SPIKE_RIGHT || n.Type == FX_BLUE || n.Type == FREE_SCRATCH_BLUE
-                  ? Color.FromArgb(70, 130, 230)
-           : n.Type == TAP_RED ? Color.FromArgb(220, 60, 60)
+                  ? BLUE
+           : n.Type == TAP_RED ? RED
            : n.Type == EUPHORIA ? Color.FromArgb(120, 210, 255)
            : n.Type == FREESTYLE_SOUND ? Color.FromArgb(240, 160, 40)
            : n.Type == FREESTYLE_CF ? Color.FromArgb(190, 120, 255)
@@ -619,7 +619,7 @@ class Timeline : Control
         if (dragRow >= GUITAR_ROW)
         {
             double from = Snap(editor.SecondsToBar(XToSeconds(Math.Min(dragFrom, e.X))));
-            double to2 = Snap(editor.SecondsToBar(XToSeconds(Math.Max(dragFrom, e.X))));
+            double to = Snap(editor.SecondsToBar(XToSeconds(Math.Max(dragFrom, e.X))));
             // Movement under 5 px counts as a click and places at the press point.
             bool click = Math.Abs(e.X - dragFrom) < 5;
             if (click) from = Snap(editor.SecondsToBar(XToSeconds(dragFrom)));
@@ -632,15 +632,15 @@ class Timeline : Control
                 // A click or a drag shorter than a quarter bar gives star power one bar. Any
                 // overlapping star power of the same difficulty is removed first, so phrases never
                 // overlap.
-                if (click || to2 - from < 1.0 / 4) to2 = from + 1;
-                project.Notes.RemoveAll(n => n.Type == gtype && n.Bar < to2 - 1e-6 && n.Bar + n.Length > from + 1e-6);
-                project.Notes.Add(new SongNote { Bar = Math.Max(0, from), Type = gtype, Length = to2 - from });
+                if (click || to - from < 1.0 / 4) to = from + 1;
+                project.Notes.RemoveAll(n => n.Type == gtype && n.Bar < to - 1e-6 && n.Bar + n.Length > from + 1e-6);
+                project.Notes.Add(new SongNote { Bar = Math.Max(0, from), Type = gtype, Length = to - from });
             }
             else
             {
                 project.Notes.RemoveAll(n => n.Type == gtype && Math.Abs(n.Bar - from) < 1e-6);
                 project.Notes.Add(new SongNote { Bar = Math.Max(0, from),
-                    Type = gtype, Length = !click && to2 - from >= 1.0 / 16 ? to2 - from : 1.0 / 32,
+                    Type = gtype, Length = !click && to - from >= 1.0 / 16 ? to - from : 1.0 / 32,
                     Text = (ModifierKeys & Keys.Shift) != 0 ? "hopo" : null });
             }
             editor.RefreshViews();
