@@ -21,30 +21,30 @@ static class DjMoves
         };
         // Hits within a thousandth of a bar share one move; types map 0→1, 2→2, others→3, so a
         // type 0 and type 1 chord gives "button_c_rh_13".
-        foreach (var grp in p.Notes.Where(n => n.Type <= 2).GroupBy(n => Math.Round(n.Bar, 3)).OrderBy(g => g.Key))
+        foreach (var grp in p.Notes.Where(n => n.Type <= SongExport.TAP_R).GroupBy(n => Math.Round(n.Bar, 3)).OrderBy(g => g.Key))
         {
-            var types = grp.Select(n => n.Type == 0 ? 1 : (n.Type == 2 ? 2 : 3)).Distinct().OrderBy(x => x);
+            var types = grp.Select(n => n.Type == SongExport.TAP_G ? 1 : (n.Type == SongExport.TAP_R ? 2 : 3)).Distinct().OrderBy(x => x);
             add(grp.Key, "button_c_rh_" + string.Concat(types));
         }
         int sc = 0;
-        foreach (SongNote note in p.Notes.Where(n => n.Type >= 3 && n.Type <= 8).OrderBy(n => n.Bar))
+        foreach (SongNote note in p.Notes.Where(n => n.Type >= SongExport.UP_G && n.Type <= SongExport.ANY_B).OrderBy(n => n.Bar))
         {
-            bool lh = note.Type == 3 || note.Type == 5 || note.Type == 7;
+            bool lh = note.Type == SongExport.UP_G || note.Type == SongExport.DOWN_G || note.Type == SongExport.ANY_G;
             // Types 7 and 8 alternate up and down in bar order, sharing one counter across both
             // hands.
-            bool up = note.Type == 3 || note.Type == 4 || ((note.Type == 7 || note.Type == 8) && (sc++ % 2 == 0));
+            bool up = note.Type == SongExport.UP_G || note.Type == SongExport.UP_B || ((note.Type == SongExport.ANY_G || note.Type == SongExport.ANY_B) && (sc++ % 2 == 0));
             add(note.Bar, lh ? "scratch_c_lh_ld_" + (up ? "up_01" : "down_01") : "scratch_c_rh_rd_" + (up ? "up_01" : "down_01"));
         }
         string sym = "m";
         foreach (SongNote m in SongExport.FadeMarkers(p.Notes))
         {
-            string s2 = m.Type == 11 ? "l" : (m.Type == 9 ? "r" : "m");
+            string s2 = m.Type == SongExport.CF_LEFT ? "l" : (m.Type == SongExport.CF_RIGHT ? "r" : "m");
             // Only a change of side adds a move; repeated markers on the same side add nothing.
             if (s2 != sym) add(m.Bar, "xfade_c_lh_" + sym + "_to_" + s2);
             sym = s2;
         }
-        foreach (SongNote stab in p.Notes.Where(n => n.Type == 27 || n.Type == 28 || n.Type == 29))
-            add(stab.Bar, stab.Type == 28 ? "xfade_stab_c_lh_right" : "xfade_stab_c_lh_left");
+        foreach (SongNote stab in p.Notes.Where(n => n.Type == SongExport.SPIKE_L || n.Type == SongExport.SPIKE_R || n.Type == SongExport.SPIKE_C))
+            add(stab.Bar, stab.Type == SongExport.SPIKE_R ? "xfade_stab_c_lh_right" : "xfade_stab_c_lh_left");
         return ev.OrderBy(e => e.At).ToList();
     }
 
@@ -73,9 +73,9 @@ static class DjMoves
         SongProject p = editor.Project;
         // With no playable note within two bars either side, the dead-air idle wins over any fade
         // marker.
-        if (!p.Notes.Any(n => n.Type <= 8 && Math.Abs(n.Bar - bar) < 2)) return "idle_no_music";
+        if (!p.Notes.Any(n => n.Type <= SongExport.ANY_B && Math.Abs(n.Bar - bar) < 2)) return "idle_no_music";
         SongNote last = SongExport.FadeMarkers(p.Notes).LastOrDefault(x => x.Bar <= bar + 1e-6);
-        string sym = last == null ? "m" : (last.Type == 11 ? "l" : (last.Type == 9 ? "r" : "m"));
+        string sym = last == null ? "m" : (last.Type == SongExport.CF_LEFT ? "l" : (last.Type == SongExport.CF_RIGHT ? "r" : "m"));
         return sym == "m" ? "button_c_rh_idle" : ("xfade_c_lh_" + sym + "_idle");
     }
 }

@@ -254,9 +254,9 @@ class SongEditorForm : Form
             // Type 16 is what PlaceAt gives the "free" tool, and its Text holds the sample number
             // from FreeSound; empty Text falls back to sample 0. Text that isn't a number throws
             // here, inside the timer tick.
-            if (n.Type == 16) sample = string.IsNullOrEmpty(n.Text) ? 0 : int.Parse(n.Text);
-            else if (n.Type == 31) sample = 2;
-            else if (n.Type == 32) sample = 7;
+            if (n.Type == SongExport.FREESTYLE) sample = string.IsNullOrEmpty(n.Text) ? 0 : int.Parse(n.Text);
+            else if (n.Type == SongExport.FREE_SCRATCH_G) sample = SongExport.SAMPLE_GREEN;
+            else if (n.Type == SongExport.FREE_SCRATCH_B) sample = SongExport.SAMPLE_BLUE;
             else continue;
             double t = BarToSeconds(n.Bar);
             // The window is open at the start and closed at the end, so a note exactly on a tick
@@ -282,8 +282,8 @@ class SongEditorForm : Form
         if (f != null && !string.IsNullOrEmpty(f.File) && File.Exists(f.File)) { path = f.File; from = 0; }
         else
         {
-            path = sample == 2 ? project.GreenMp3                                     // freestyle scratch rides the green
-                : sample == 7 ? (project.OneSong ? project.GreenMp3 : project.BlueMp3)// freestyle crossfade rides the blue
+            path = sample == SongExport.SAMPLE_GREEN ? project.GreenMp3                // freestyle scratch rides the green
+                : sample == SongExport.SAMPLE_BLUE ? (project.OneSong ? project.GreenMp3 : project.BlueMp3)// freestyle crossfade rides the blue
                 : (!string.IsNullOrEmpty(project.RedMp3) && red != null ? project.RedMp3 : project.GreenMp3);
             // With no setting for this sample, the start comes from SongExport.AutoSeconds, the
             // same moment the export uses, so the preview matches the exported song.
@@ -323,11 +323,9 @@ class SongEditorForm : Form
         // The dialog edits this list in place when OK is pressed, so it must exist before the rows
         // are built.
         if (project.FreestyleSounds == null) project.FreestyleSounds = new List<FreestyleSound>();
-        using (var form = new Form { Text = "Freestyle sounds", Width = 760, Height = 330, StartPosition = FormStartPosition.CenterParent,
+        using (var form = new Form { Text = "Freestyle sounds", Width = 960, Height = 360, StartPosition = FormStartPosition.CenterParent,
             FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false })
         {
-            form.Width = 960;
-            form.Height = 360;
             form.FormClosed += delegate { Mci.Send("close preview"); };
             var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 7, Padding = new Padding(8), AutoScroll = true };
             var applies = new List<Action>();
@@ -379,7 +377,7 @@ class SongEditorForm : Form
                         // This picks the same deck as PlayFreestyleSound does for a song clip:
                         // green for sample 2, blue (or green in one-song mode) for 7, and the red
                         // layer if loaded, else green, for the rest.
-                        string s = sample == 2 ? project.GreenMp3 : sample == 7 ? (project.OneSong ? project.GreenMp3 : project.BlueMp3) : (!string.IsNullOrEmpty(project.RedMp3) && red != null ? project.RedMp3 : project.GreenMp3);
+                        string s = sample == SongExport.SAMPLE_GREEN ? project.GreenMp3 : sample == SongExport.SAMPLE_BLUE ? (project.OneSong ? project.GreenMp3 : project.BlueMp3) : (!string.IsNullOrEmpty(project.RedMp3) && red != null ? project.RedMp3 : project.GreenMp3);
                         double from = unset.Checked ? SongExport.AutoSeconds(project, sample) : (double)seconds.Value;
                         Preview(s, from, (double)length.Value);
                     }
@@ -470,52 +468,52 @@ class SongEditorForm : Form
         if (row <= 2 && kind == "tap")
         {
             // Tap type codes go by lane: green 0, middle 2, blue 1.
-            type = row == 0 ? 0 : row == 1 ? 2 : 1;
+            type = row == 0 ? SongExport.TAP_G : row == 1 ? SongExport.TAP_R : SongExport.TAP_B;
             // A tap is 1/32 of a bar long.
             len = 0.03125;
         }
         else if ((row == 0 || row == 2) && (kind == "any" || kind == "up" || kind == "down"))
         {
-            type = kind == "any" ? (row == 0 ? 7 : 8)
-                : kind == "up" ? (row == 0 ? 3 : 4) : (row == 0 ? 5 : 6);
+            type = kind == "any" ? (row == 0 ? SongExport.ANY_G : SongExport.ANY_B)
+                : kind == "up" ? (row == 0 ? SongExport.UP_G : SongExport.UP_B) : (row == 0 ? SongExport.DOWN_G : SongExport.DOWN_B);
             // Scratches last one snap step, but never less than 1/16 bar, so snap "off" (0) still
             // gives a visible note.
             len = Math.Max(SnapBars, 0.0625);
         }
         else if (kind == "cfl" || kind == "cfc" || kind == "cfr")
         {
-            type = kind == "cfl" ? 11 : kind == "cfc" ? 10 : 9;
+            type = kind == "cfl" ? SongExport.CF_LEFT : kind == "cfc" ? SongExport.CF_CENTRE : SongExport.CF_RIGHT;
         }
         else if (kind == "spike")
         {
             // The blue-lane flag is checked before the all-lanes one here, while effects check
             // all-lanes first.
-            type = blueEffect ? 28 : allLanesEffect ? 29 : 27;
+            type = blueEffect ? SongExport.SPIKE_R : allLanesEffect ? SongExport.SPIKE_C : SongExport.SPIKE_L;
         }
         else if (kind == "fx")
         {
-            type = allLanesEffect ? 22 : blueEffect ? 13 : 12;
+            type = allLanesEffect ? SongExport.FX_ALL : blueEffect ? SongExport.FX_B : SongExport.FX_G;
             len = sectionBars;
         }
         else if (kind == "euph")
         {
-            type = 15;
+            type = SongExport.EUPHORIA;
             len = sectionBars;
         }
         else if (kind == "free")
         {
-            type = 16;
+            type = SongExport.FREESTYLE;
             len = sectionBars;
         }
         else if ((row == 0 || row == 2) && kind == "fscratch")
         {
-            type = row == 0 ? 31 : 32;
+            type = row == 0 ? SongExport.FREE_SCRATCH_G : SongExport.FREE_SCRATCH_B;
             // A freestyle scratch lasts at least 1/8 bar.
             len = Math.Max(SnapBars, 0.125);
         }
         else if (kind == "ffade")
         {
-            type = 17;
+            type = SongExport.FREE_FADE;
             // A freestyle crossfade lasts at least half a bar.
             len = Math.Max(sectionBars, 0.5);
         }
@@ -526,7 +524,7 @@ class SongEditorForm : Form
         // A note of the same type on the same bar (within 1e-6) is replaced, so clicking twice
         // never stacks duplicates; notes of other types on that bar stay.
         project.Notes.RemoveAll(delegate(SongNote n) { return n.Type == type && Math.Abs(n.Bar - bar) < 1e-6; });
-        project.Notes.Add(new SongNote { Bar = bar, Type = type, Length = len, Text = type == 16 ? FreeSound : null });
+        project.Notes.Add(new SongNote { Bar = bar, Type = type, Length = len, Text = type == SongExport.FREESTYLE ? FreeSound : null });
         RefreshViews();
         return null;
     }
@@ -806,7 +804,7 @@ class SongEditorForm : Form
     }
 
     // Where the MP3 really is - changes waver, so the clock re-syncs to this.
-    private double McaPosition()
+    private double MciPosition()
     {
         // Only the three decks are asked, in order green, blue, red; the first that answers with a
         // number gives the position. The guitar's position is never used.
@@ -840,13 +838,13 @@ class SongEditorForm : Form
     {
         get
         {
-            if (!playing) { double p = McaPosition(); return p >= 0 ? p : timeline.CursorSeconds; }
+            if (!playing) { double p = MciPosition(); return p >= 0 ? p : timeline.CursorSeconds; }
             // The clock runs scaled by the play speed; at 50% (500), 4 s of real time moves 2 s
             // into the song.
             double now = playFrom + playClock.Elapsed.TotalSeconds * PlaySpeed / 1000;
             // At reduced speed the MP3's position isn't used, so the stopwatch is the only source
             // until play stops.
-            double real = PlaySpeed == 1000 ? McaPosition() : -1;
+            double real = PlaySpeed == 1000 ? MciPosition() : -1;
             // A drift over half a second means the MP3 really moved, so the clock restarts from
             // it; smaller wobble is ignored.
             if (PlaySpeed == 1000 && real >= 0 && Math.Abs(real - now) > 0.5) { playFrom = real; playClock.Restart(); now = real; }
@@ -916,7 +914,7 @@ class SongEditorForm : Form
         if (green == null || (blue == null && !project.OneSong)) { MessageBox.Show(this, project.OneSong ? "Load the song's MP3 (Green deck MP3...) first." : "Load the green and blue decks' MP3s first.", Text); return; }
         // Types 0 to 8 are the taps and scratches PlaceAt makes, so a song with only effects,
         // crossfades or show cues isn't exported.
-        if (!project.Notes.Any(n => n.Type <= 8)) { MessageBox.Show(this, "Place some notes first.", Text); return; }
+        if (!project.Notes.Any(n => n.Type <= SongExport.ANY_B)) { MessageBox.Show(this, "Place some notes first.", Text); return; }
         // Characters not allowed in file names become underscores, so the mix name can be used as
         // the folder name; so do the dots of a name of dots alone, which would name this folder
         // or the one above it.
