@@ -65,8 +65,7 @@ class VenueActors {
                 Buffer.BlockCopy(b, 0, a, 0, b.Length);
                 return a;
             };
-            int count;
-            count = (int)r.ReadUInt32();
+            int count = (int)r.ReadUInt32();
             for (int i = 0; i < count; i++)
                 v.Textures.Add(r.ReadBytes((int)r.ReadUInt32()));
             count = (int)r.ReadUInt32();
@@ -266,8 +265,7 @@ class VenueActors {
                 for (int k = 0; k < 12; k++)
                     mine[k] = (float)(mine[k] * weight + b.World[bi + k] * (1 - weight));
             }
-            float[] inv = m.InvBind[i];
-            Mul34(mine, inv, into, i * 12);
+            Mul34(mine, m.InvBind[i], into, i * 12);
         }
     }
 

@@ -281,8 +281,8 @@ internal class VenueViewForm : System.Windows.Forms.Form
         // 30 is treated as 30, which also keeps a zero tempo from dividing by zero.
         double beat = bar * 4, barSeconds = 240.0 / Math.Max(30, p.Bpm);
         // The last camera cut, and the variant of it the show picked, where there is one.
-        Func<uint, bool> _cut = t => t >> 24 == 2 && (t & 0xFFFFFF) != 21 && (t & 0xFFFFFF) != 43 && (t & 0xFFFFFF) != 44 && ((t & 0xFFFFFF) < 48 || (t & 0xFFFFFF) > 54);
-        var shot = Last(bar, _cut);
+        Func<uint, bool> isCut = t => t >> 24 == 2 && (t & 0xFFFFFF) != 21 && (t & 0xFFFFFF) != 43 && (t & 0xFFFFFF) != 44 && ((t & 0xFFFFFF) < 48 || (t & 0xFFFFFF) > 54);
+        var shot = Last(bar, isCut);
         // The preferred entry is the variant the show placed at the same bar as the cut, then the
         // plain entry, then any entry for that event.
         var entry = shot != null ? (ShowCatalog.All.FirstOrDefault(e => e.Group == "Camera" && e.Event == shot.Item2 && e.Variant != 0 && show.Any(r => r.Item2 == e.Variant && Math.Abs(r.Item1 - shot.Item1) < 1e-6))
@@ -292,8 +292,8 @@ internal class VenueViewForm : System.Windows.Forms.Form
         var why = new List<string> { "bar " + bar.ToString("0.00"), "camera: " + (entry != null ? entry.Name : "none") };
 
         // Lights, fog, laser, crowd, pyro - all from the same set.
-        Func<uint, bool> _light = t => t >> 24 == 3 && (t & 0xFFFFFF) < 32, _fog = t => (t >> 24) == 3 || (t >> 24) == 4, _laser = t => (t >> 24) == 4;
-        Tuple<double, uint, double, uint> lights = Last(bar, _light), fog = Last(bar, _fog), laser = Last(bar, _laser);
+        Func<uint, bool> isLight = t => t >> 24 == 3 && (t & 0xFFFFFF) < 32, isFog = t => (t >> 24) == 3 || (t >> 24) == 4, isLaser = t => (t >> 24) == 4;
+        Tuple<double, uint, double, uint> lights = Last(bar, isLight), fog = Last(bar, isFog), laser = Last(bar, isLaser);
         int lightScene = lights != null ? (int)lights.Item2 & 0xFF : 0;
         if (lights != null) why.Add("lights: scene " + lightScene);
         double elapsed = fog != null ? (bar - fog.Item1) * barSeconds : 10;
@@ -391,10 +391,10 @@ internal class VenueViewForm : System.Windows.Forms.Form
         if (actors != null)
         {
             // The crowd level is the ecstasy byte less 19, kept between 0 and 2. Euphoria is on
-            // while the cursor is inside any note of type 0x0F.
+            // while the cursor is inside any euphoria note.
             var m = new VenueActors.Moment { Seconds = cur, Beat = beat, Bpm = p.Bpm,
                 CrowdLevel = ecstasy == null ? 0 : Math.Max(0, Math.Min(2, (int)(ecstasy.Item2 & 0xFF) - 19)),
-                Euphoria = p.Notes.Any(n => n.Type == 0x0F && bar >= n.Bar && bar < n.Bar + n.Length) };
+                Euphoria = p.Notes.Any(n => n.Type == SongExport.EUPHORIA && bar >= n.Bar && bar < n.Bar + n.Length) };
             DjMoves.At(djPlan, editor, cur, mv => { var a = actors.Anims.FirstOrDefault(x => x.Name == "dj " + mv); return a == null ? 0 : a.Duration; },
                 out m.DjMove, out m.DjSince, out m.DjPrev, out m.DjPrevSince);
             actors.Update(m);
@@ -407,10 +407,10 @@ internal class VenueViewForm : System.Windows.Forms.Form
     // The game's own cameras for a venue, per shot, from the cached show file. X is mirrored.
     static Dictionary<string, List<RealCam>> ReadCams(string path)
     {
-        var camera = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue }
+        var json = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue }
             .DeserializeObject(File.ReadAllText(path)) as Dictionary<string, object>;
         var sets = new Dictionary<string, List<RealCam>>();
-        var cams = camera != null && camera.ContainsKey("cameras") ? camera["cameras"] as Dictionary<string, object> : null;
+        var cams = json != null && json.ContainsKey("cameras") ? json["cameras"] as Dictionary<string, object> : null;
         if (cams == null) return sets;
         foreach (KeyValuePair<string, object> s in cams)
         {
@@ -686,19 +686,19 @@ internal class VenueViewForm : System.Windows.Forms.Form
             // Lights and lasers: a beam from each stand.
             foreach (var m in loaded.Markers.Where(x => VenueScene.Kind(x.Group) == "light" || VenueScene.Kind(x.Group) == "laser"))
             {
-                bool laserk = VenueScene.Kind(m.Group) == "laser";
-                string an = m.Group.ToUpperInvariant();
+                bool laser = VenueScene.Kind(m.Group) == "laser";
+                string name = m.Group.ToUpperInvariant();
                 // Where a beam lands: lasers over the crowd, foot lights up, top and down lights onto the
                 // stage floor, the rest at the DJ.
-                Point3D to = laserk ? crowdAt + up * 3 + (m.At - djAt) * 0.5
-                           : an.Contains("FOOT") ? m.At + up * 8 + (djAt - m.At) * 0.2
-                           : an.Contains("DOWN") || an.Contains("TOP") ? new Point3D(m.At.X, djAt.Y, m.At.Z) + (djAt - m.At) * 0.3
+                Point3D to = laser ? crowdAt + up * 3 + (m.At - djAt) * 0.5
+                           : name.Contains("FOOT") ? m.At + up * 8 + (djAt - m.At) * 0.2
+                           : name.Contains("DOWN") || name.Contains("TOP") ? new Point3D(m.At.X, djAt.Y, m.At.Z) + (djAt - m.At) * 0.3
                            : djAt + up * 1.2;
                 // Beams start invisible, and PlayShow sets their colour and alpha every tick.
                 var brush = new SolidColorBrush(Color.FromArgb(0, 255, 255, 255));
-                var beam = Beam(m.At, to, laserk ? 0.03 : 0.16, brush);
+                var beam = Beam(m.At, to, laser ? 0.03 : 0.16, brush);
                 fxGroup.Children.Add(beam);
-                beams.Add(Tuple.Create(beam, brush, laserk));
+                beams.Add(Tuple.Create(beam, brush, laser));
             }
             // Pyro: dark stands by the stage; a little flame burns while the game is firing.
             foreach (int side in new[] { -1, 1 })
@@ -738,18 +738,18 @@ internal class VenueViewForm : System.Windows.Forms.Form
                 uv.Freeze();
             }
 
-            Brush loud;
-            if (part.Png == null || part.Uv == null) loud = Brushes.White;
-            else if (!brushes.TryGetValue(part.Png, out loud))
+            Brush brush;
+            if (part.Png == null || part.Uv == null) brush = Brushes.White;
+            else if (!brushes.TryGetValue(part.Png, out brush))
             {
                 try
                 {
                     var bmp = new BitmapImage(); bmp.BeginInit();
                     bmp.StreamSource = new MemoryStream(part.Png); bmp.CacheOption = BitmapCacheOption.OnLoad; bmp.EndInit(); bmp.Freeze();
-                    loud = new ImageBrush(bmp) { TileMode = TileMode.Tile, ViewportUnits = BrushMappingMode.Absolute, Viewport = new System.Windows.Rect(0, 0, 1, 1) };
+                    brush = new ImageBrush(bmp) { TileMode = TileMode.Tile, ViewportUnits = BrushMappingMode.Absolute, Viewport = new System.Windows.Rect(0, 0, 1, 1) };
                 }
-                catch { loud = Brushes.White; }
-                loud.Freeze(); brushes[part.Png] = loud;
+                catch { brush = Brushes.White; }
+                brush.Freeze(); brushes[part.Png] = brush;
             }
 
             // Vertex colours are used only if some channel goes above 8; otherwise every triangle
@@ -781,7 +781,7 @@ internal class VenueViewForm : System.Windows.Forms.Form
                 Color tint = Color.FromRgb(shade((bucket.Key >> 8) & 7), shade((bucket.Key >> 4) & 7), shade(bucket.Key & 7));
                 // The black diffuse colour and the ambient tint mean only the ambient light shows
                 // the part, so shading can't darken the texture.
-                var material = new DiffuseMaterial(loud) { AmbientColor = tint, Color = Colors.Black };
+                var material = new DiffuseMaterial(brush) { AmbientColor = tint, Color = Colors.Black };
                 material.Freeze();
                 group.Children.Add(new GeometryModel3D(mesh, material) { BackMaterial = material });
             }
