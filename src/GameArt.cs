@@ -61,8 +61,7 @@ internal static class GameArt
         string p = path.TrimStart('\\', '/');
         for (int i = 0; i < p.Length; i++)
         {
-            char ch = p[i];
-            uint c = (uint)ch;
+            uint c = p[i];
             if (c >= 'a' && c <= 'z') c -= 32;
             else if (c == '\\') c = '/';
             h = (h * 1677619u) ^ c;
@@ -142,7 +141,7 @@ internal static class GameArt
             // goes negative and throws.
             int nul = Array.IndexOf(d, (byte)0, e);
             string name = Encoding.ASCII.GetString(d, e, Math.Min(256, nul - e));
-            uint offset = Be32(d, e + 260), ln = Be32(d, e + 268), off = Be32(d, e + 276);
+            uint ln = Be32(d, e + 268), off = Be32(d, e + 276);
             uint codec = Be32(d, e + 280);
             byte[] bytes = new byte[ln];
             Array.Copy(d, dataBase + off, bytes, 0, ln);
@@ -248,7 +247,7 @@ internal static class GameArt
     {
         if (s_grooves == null)
         {
-            Bitmap bmp = GameArt.Get("djh2_record_grooves");
+            Bitmap bmp = Get("djh2_record_grooves");
             if (bmp == null) return null;
             BitmapData l = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             int[] px = new int[bmp.Width * bmp.Height];
@@ -276,7 +275,7 @@ internal static class GameArt
     public static float[,] LaneProfile()
     {
         if (s_lane != null) return s_lane;
-        Bitmap bmp = GameArt.Get("dj2streams");
+        Bitmap bmp = Get("dj2streams");
         // Needs x 727 and row 64 to exist; a small texture yields null and is retried next call.
         if (bmp == null || bmp.Width < 728 || bmp.Height < 65) return null;
         s_lane = new float[48, 2];
@@ -294,7 +293,7 @@ internal static class GameArt
     {
         float[,] g;
         if (s_edges.TryGetValue(name, out g)) return g;
-        Bitmap bmp = GameArt.Get(name);
+        Bitmap bmp = Get(name);
         // A texture too small for row 200 and x 110 is not cached, so each call checks again.
         if (bmp == null || bmp.Width < 111 || bmp.Height < 201) return null;
         g = new float[67, 2];
@@ -314,7 +313,7 @@ internal static class GameArt
         int[] px;
         // The copy is cached per name and not refreshed if the bitmap changes.
         if (s_pixels.TryGetValue(name, out px)) return px;
-        Bitmap bmp = GameArt.Get(name);
+        Bitmap bmp = Get(name);
         if (bmp == null) return null;
         BitmapData d = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
         px = new int[bmp.Width * bmp.Height];

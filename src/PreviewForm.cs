@@ -118,7 +118,7 @@ class PreviewForm : Form
         float rot = yaw + (float)Math.PI;                    // start facing the model
         float cyaw = (float)Math.Cos(rot), syaw = (float)Math.Sin(rot);
         float cp = (float)Math.Cos(pitch), sp = (float)Math.Sin(pitch);
-        float[] sx = new float[v], sy = new float[v], sz = new float[v];
+        float[] sx = new float[v], sy = new float[v];
         float[] vx = new float[v], vy = new float[v], vz = new float[v];
         for (int i = 0; i < v; i++)
         {
@@ -129,12 +129,11 @@ class PreviewForm : Form
             sx[i] = size.Width / 2F + x1 * scale;
             // Screen y grows downward, so model y is subtracted to keep up pointing up.
             sy[i] = size.Height / 2F - y2 * scale;
-            sz[i] = z2;
         }
         // Painter's order: triangles with the largest summed depth come first, so nearer ones are
         // painted over them. The sum is three times the mean depth, and the order is the same
         // either way.
-        int[] order = Enumerable.Range(0, t).OrderByDescending(k => sz[tri[k * 3]] + sz[tri[k * 3 + 1]] + sz[tri[k * 3 + 2]]).ToArray();
+        int[] order = Enumerable.Range(0, t).OrderByDescending(k => vz[tri[k * 3]] + vz[tri[k * 3 + 1]] + vz[tri[k * 3 + 2]]).ToArray();
         PointF[] pts = new PointF[3];
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
         foreach (int k in order)
