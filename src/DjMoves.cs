@@ -38,10 +38,10 @@ static class DjMoves
         string sym = "m";
         foreach (SongNote m in SongExport.FadeMarkers(p.Notes))
         {
-            string s2 = m.Type == SongExport.CF_LEFT ? "l" : (m.Type == SongExport.CF_RIGHT ? "r" : "m");
+            string side = m.Type == SongExport.CF_LEFT ? "l" : (m.Type == SongExport.CF_RIGHT ? "r" : "m");
             // Only a change of side adds a move; repeated markers on the same side add nothing.
-            if (s2 != sym) add(m.Bar, "xfade_c_lh_" + sym + "_to_" + s2);
-            sym = s2;
+            if (side != sym) add(m.Bar, "xfade_c_lh_" + sym + "_to_" + side);
+            sym = side;
         }
         foreach (SongNote stab in p.Notes.Where(n => n.Type == SongExport.SPIKE_L || n.Type == SongExport.SPIKE_R || n.Type == SongExport.SPIKE_C))
             add(stab.Bar, stab.Type == SongExport.SPIKE_R ? "xfade_stab_c_lh_right" : "xfade_stab_c_lh_left");

@@ -86,11 +86,11 @@ class Mp3Stem
                 s.FrameSize.Add(size);
                 // The global gain: 8 bits that start 39 bits into the side info of a mono frame,
                 // 41 bits into that of a stereo frame.
-                int flagAt = chan == 2 ? 41 : 39, flag = 0;
+                int gainAt = chan == 2 ? 41 : 39, gain = 0;
                 // Bits are read most significant first, across byte boundaries, starting from the
                 // side info.
-                for (int k = 0; k < 8; k++) { int bit = flagAt + k; flag = (flag << 1) | ((b[side + bit / 8] >> (7 - bit % 8)) & 1); }
-                s.Gain.Add((byte)flag);
+                for (int k = 0; k < 8; k++) { int bit = gainAt + k; gain = (gain << 1) | ((b[side + bit / 8] >> (7 - bit % 8)) & 1); }
+                s.Gain.Add((byte)gain);
             }
             first = false;
             i += size;
