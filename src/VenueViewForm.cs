@@ -458,16 +458,16 @@ internal class VenueViewForm : System.Windows.Forms.Form
         else if (n.StartsWith("special"))
         {
             if (n.Contains("dj eye")) { LookFrom(djAt + up * 1.75 + toCrowd * 0.15, djAt + toCrowd * 10 + up * 1.2, 70); return; }
-            bool tape = n.Contains("record") || n.Contains("vinyl");
-            double radius = tape ? 1.0 : n.Contains("audience") ? 9 : 5;
-            double height2 = tape ? 1.4 : 2.5 + (n.Contains("helix") || n.Contains("sinewave") ? 1.5 * Math.Sin(s * Math.PI * 2) : 0);
+            bool onRecord = n.Contains("record") || n.Contains("vinyl");
+            double radius = onRecord ? 1.0 : n.Contains("audience") ? 9 : 5;
+            double height2 = onRecord ? 1.4 : 2.5 + (n.Contains("helix") || n.Contains("sinewave") ? 1.5 * Math.Sin(s * Math.PI * 2) : 0);
             // At s = 0 the camera starts on the side away from the crowd. It sweeps half a circle,
             // or a full one for 360, helix or loop shots, and "right around left" reverses the
             // direction.
             double angle = (n.Contains("right around left") ? -1 : 1) * (s * Math.PI * (n.Contains("360") || n.Contains("helix") || n.Contains("loop") ? 2 : 1) - Math.PI / 2);
-            Point3D center = tape ? djAt + toCrowd * 0.5 : djAt;
+            Point3D center = onRecord ? djAt + toCrowd * 0.5 : djAt;
             from = center + (toCrowd * Math.Sin(angle) + right * Math.Cos(angle)) * radius + up * height2;
-            LookFrom(from, tape ? center + up * 1.0 : djAt + up * 1.3, n.Contains("fisheye") ? 100 : n.Contains("vertigo") ? 70 - 40 * s : 55);
+            LookFrom(from, onRecord ? center + up * 1.0 : djAt + up * 1.3, n.Contains("fisheye") ? 100 : n.Contains("vertigo") ? 70 - 40 * s : 55);
             return;
         }
         // A dolly moves in from 1.25 to 0.75 times the distance over the shot.
@@ -518,9 +518,9 @@ internal class VenueViewForm : System.Windows.Forms.Form
         // refill from starting a second load.
         if (djh1 != djBoxDjh1)
         {
-            var one = djh1 ? DJH1_DJS : DJS;
+            var djs = djh1 ? DJH1_DJS : DJS;
             fillingDjs = true; djBox.Items.Clear();
-            for (int i = 0; i < one.GetLength(0); i++) djBox.Items.Add(one[i, 1]);
+            for (int i = 0; i < djs.GetLength(0); i++) djBox.Items.Add(djs[i, 1]);
             djBox.SelectedIndex = 0; fillingDjs = false; djBoxDjh1 = djh1;
             deckBox.Enabled = !djh1;
         }
@@ -584,19 +584,19 @@ internal class VenueViewForm : System.Windows.Forms.Form
                 }
                 else
                 {
-                    string a = Path.Combine(cache, "DJ Hero 1 " + venue + " " + djId + " actors.bin");
-                    if (!File.Exists(a))
+                    string actorsPath = Path.Combine(cache, "DJ Hero 1 " + venue + " " + djId + " actors.bin");
+                    if (!File.Exists(actorsPath))
                     {
                         string src = from ?? djh1X360();
                         if (!string.IsNullOrEmpty(src) && Directory.Exists(src))
                         {
                             this.BeginInvoke((Action)(() => { if (ticket == loading) status.Text = "Reading " + item + "'s crowd, dancers and DJ (once)..."; }));
-                            var psi = new ProcessStartInfo(pythonExe, "-I -B " + Arg(Path.Combine(toolsDir ?? ".", "venue_actors.py")) + " " + Arg(src) + " " + venue + " djh1 " + djId + " " + Arg(a))
+                            var psi = new ProcessStartInfo(pythonExe, "-I -B " + Arg(Path.Combine(toolsDir ?? ".", "venue_actors.py")) + " " + Arg(src) + " " + venue + " djh1 " + djId + " " + Arg(actorsPath))
                             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = toolsDir ?? "." };
                             using (var p = Process.Start(psi)) { var err = p.StandardError.ReadToEndAsync(); p.StandardOutput.ReadToEnd(); err.Wait(); p.WaitForExit(); }
                         }
                     }
-                    if (File.Exists(a)) { try { people = VenueActors.Load(a); } catch { people = null; } }
+                    if (File.Exists(actorsPath)) { try { people = VenueActors.Load(actorsPath); } catch { people = null; } }
                 }
             }
             catch (Exception e) { error = e.Message; }
