@@ -216,14 +216,15 @@ internal class VenueViewForm : System.Windows.Forms.Form
         if (booth == null) return;
 
         djAt = booth.At;
+        bool djMarker = VenueScene.Kind(booth.Group) == "dj";
         var audience = scene.Markers.Where(m => VenueScene.Kind(m.Group) == "crowd").ToList();
         // With no crowd markers, the crowd is placed 8 units out along the booth's facing, or
         // against it for a DJ marker, whose toCrowd below is that facing reversed.
         crowdAt = audience.Count > 0 ? new Point3D(audience.Average(m => m.At.X), audience.Average(m => m.At.Y), audience.Average(m => m.At.Z))
-                                     : djAt + new Vector3D(Math.Sin(booth.Yaw), 0, Math.Cos(booth.Yaw)) * (VenueScene.Kind(booth.Group) == "dj" ? -8 : 8);
+                                     : djAt + new Vector3D(Math.Sin(booth.Yaw), 0, Math.Cos(booth.Yaw)) * (djMarker ? -8 : 8);
 
         // Towards the crowd: a DJ marker's own facing, else straight from the booth to the crowd.
-        if (VenueScene.Kind(booth.Group) == "dj") toCrowd = new Vector3D(-Math.Sin(booth.Yaw), 0, -Math.Cos(booth.Yaw));
+        if (djMarker) toCrowd = new Vector3D(-Math.Sin(booth.Yaw), 0, -Math.Cos(booth.Yaw));
         else toCrowd = new Vector3D(crowdAt.X - djAt.X, 0, crowdAt.Z - djAt.Z);
         if (toCrowd.Length < 1e-6) toCrowd = new Vector3D(0, 0, 1);
         toCrowd.Normalize();
